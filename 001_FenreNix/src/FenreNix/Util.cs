@@ -144,9 +144,9 @@ namespace FenreNix
         {
             await Application.Current.MainPage.DisplayAlert(titulo, mensagem, "Ok");
         }
-        public static async Task<bool> ObterDecisaoUsuario(string tituloDecisao, string mensagem, string textoAceitar, string textoRecusar)
+        public static async Task<bool> ObterDecisaoUsuario(string titulo, string mensagem, string sim, string nao)
         {
-            return await Application.Current.MainPage.DisplayAlert(tituloDecisao, mensagem, textoAceitar, textoRecusar);
+            return await Application.Current.MainPage.DisplayAlert(titulo, mensagem, sim, nao);
         }
 
         public static Boolean CheckDate(String date)
@@ -413,7 +413,7 @@ namespace FenreNix
                 return false;
         }
 
-        public static async Task AdicionarPaginaNavegacao(Page novaPagina, Boolean modal)
+        public static async Task AdicionarPaginaNavegacao(Page novaPagina, Boolean modal = false)
         {
             if (modal)
                 await Application.Current.MainPage.Navigation.PushModalAsync(novaPagina);
@@ -508,6 +508,14 @@ namespace FenreNix
         public static Style GetStyle(string nomeEstilo)
         {
             return (Style)Application.Current.Resources[nomeEstilo];
+        }
+
+        public static Grid GetGridActions(params View[] botoes)
+        {
+            Grid grid = new Grid { HorizontalOptions = LayoutOptions.FillAndExpand };
+            for (int i = 0; i < botoes.Length; i++)
+                grid.Children.Add(botoes[i], i, 0);
+            return grid;
         }
         
 public static bool EnviarEmailLogRequisicaoWeldavik()
@@ -744,7 +752,7 @@ public static bool EnviarEmailLogRequisicaoWeldavik()
             }
         }
 
-        public static bool CheckCliente(string[] nomesBancosClientes)
+        public static bool CheckCliente(params string[] nomesBancosClientes)
         {
             return nomesBancosClientes.Select(x => x.ToUpper()).Contains(App.Logado.NomeBancoDados.ToUpper());
         }
@@ -849,6 +857,20 @@ public static bool EnviarEmailLogRequisicaoWeldavik()
             }
 
             return App.Logado.Admin;
+        }
+    }
+
+    public static class UtilExtensoes
+    {
+        public static bool IsNumericInteiroPositivo(this string valor)
+        {
+            return Util.IsNumericInteiroPositivo(valor);
+        }
+
+        public static T Action<T>(this T objeto, System.Action<T> acao)
+        {
+            acao(objeto);
+            return objeto;
         }
     }
 }

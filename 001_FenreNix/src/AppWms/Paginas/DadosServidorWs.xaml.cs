@@ -59,7 +59,7 @@ namespace AppWms.Paginas
                 // returns to the IP entry.
                 if (txtIpServidor.Text == null || txtIpServidor.Text.Equals(""))
                 {
-                    DisplayActionSheet("Informe o IP do servidor", "Ok");
+                    DisplayActionSheet("Informe o IP do servidor", "Ok", null);
                     txtIpServidor.Focus();
                     return;
                 }
@@ -151,7 +151,7 @@ namespace AppWms.Paginas
         {
             if (txtIpServidor.Text == null || txtIpServidor.Text.Equals(""))
             {
-                DisplayActionSheet("Informe o IP do servidor", "Ok");
+                DisplayActionSheet("Informe o IP do servidor", "Ok", null);
                 txtIpServidor.Focus();
                 return;
             }

@@ -1,6 +1,5 @@
 using FenreNix.Ws;
 using AppWms.Classes;
-using AppWms.Enumeradores;
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;

@@ -1,5 +1,3 @@
-using FenreNix.Paginas.Login;
-using FenreNix.Paginas.Principal;
 using AppWms;
 using AppWms.Models;
 using AppWms.Servicos;

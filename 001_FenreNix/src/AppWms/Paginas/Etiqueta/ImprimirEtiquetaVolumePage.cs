@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using SignaturePad.Forms;
 using FenreNix.Ws;
 using Xamarin.Forms;
+using FenreNix;
 using AppWms.Classes;
 using AppWms.Models;
 using AppWms.Servicos;

@@ -16,7 +16,6 @@ using System.Threading.Tasks;
 using ZXing.Mobile;
 using ZXing.Net.Mobile.Forms;
 using Xamarin.Forms;
-using AppWms.Paginas.Enderecamento;
 
 namespace AppWms.Paginas.PreEntrada
 {

@@ -1,5 +1,5 @@
 using FenreNix;
-using FenreNix.App;
+using static FenreNix.App;
 using FenreNix.Ws;
 using AppWms.Classes;
 using AppWms.Classes.Galrivan;

@@ -19,8 +19,8 @@ namespace FenreNix.Implementacoes.Mediators
         }
 
         /// <summary>
-        /// Ends silently if the client may not generate real shipments from the app, or if an
-        /// update requires blind checking. Otherwise it asks for confirmation before calling the
+        /// Ends silently if the client may not generate real shipments from the app, or if after
+        /// picking the pre-shipment still requires blind checking. Otherwise it asks for confirmation before calling the
         /// service.
         /// </summary>
         public async Task ProcessarEfetivacaoSaidaReal()
@@ -30,8 +30,8 @@ namespace FenreNix.Implementacoes.Mediators
                 return;
             }
 
-            // Blind checking is only verified for the update operation.
-            if (operacao == OperacaoPreSaida.Atualizar)
+            // Blind checking is only verified after picking.
+            if (operacao == OperacaoPreSaida.Separacao)
             {
                 if (await Ws.SaidaRealWs.VerificarExigenciaConferenciaCega(idPreSaida))
                 {

@@ -129,7 +129,7 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
 
             BtnCameraProduto.Clicked += async (sender, e) =>
             {
-                await Util.AbrirScanCamera(Navigation, modal: false, contexto: "ScanEan");
+                await Util.AbrirScanCamera(Navigation, modal: false, mensagemRetorno: "ScanEan");
             };
 
             //Ao clicar o botão, a aplicação abre a página de busca de SelectProduto

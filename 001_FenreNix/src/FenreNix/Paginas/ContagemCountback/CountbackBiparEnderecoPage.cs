@@ -1,4 +1,3 @@
-using FenreNix.Database;
 using FenreNix.Models;
 using FenreNix.Ws;
 using AppWms.Classes;

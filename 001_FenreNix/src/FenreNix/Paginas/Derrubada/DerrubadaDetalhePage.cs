@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using System.Net.Http.Headers;
 using System.Globalization;
 using ZXing.Net.Mobile.Forms;
-using AppWms.Classes.DadosProduto.Tools;
 
 namespace FenreNix.Paginas.Derrubada
 {

@@ -6,14 +6,12 @@ using System.Threading.Tasks;
 using AppWms.Classes;
 using FenreNix.Classes.Bribeza;
 using Xamarin.Forms;
-using Xamarin.Forms.Extended;
 using FenreNix.Ws;
 using AppWms;
 using ZXing.Net.Mobile.Forms;
 using AppWms.Paginas.Outros;
 using ZXing.Mobile;
 using ZXing;
-using static AppWms.Classes.Endereco;
 
 namespace FenreNix.Paginas.Derrubada
 {

@@ -1,7 +1,6 @@
 using FenreNix.Classes;
 using FenreNix.Ws;
 using AppWms.Models;
-using AppWms.Security.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

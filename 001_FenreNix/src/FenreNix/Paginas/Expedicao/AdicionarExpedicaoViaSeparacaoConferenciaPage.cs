@@ -1,6 +1,5 @@
 using FenreNix.Ws;
 using AppWms.Classes.Galrivan;
-using AppWms.Paginas.Expedicao;
 using AppWms.Paginas.PreSaida;
 using AppWms.Paginas.PreSaida.ConferenciaCega;
 using AppWms.Paginas.PreSaida.Separacao;

@@ -135,7 +135,7 @@ namespace FenreNix.Paginas.ModuloFracionamento
 
         private async void SelecionarFracionamento(object sender, Xamarin.Forms.ItemTappedEventArgs e)
         {
-            await Util.AdicionarPaginaNavegacao(new SelecaoFuncaoFracionamentoPage(itemSelecionado: e.Item as Classes.Galrivan.Fracionamento), false);
+            await Util.AdicionarPaginaNavegacao(new SelecaoFuncaoFracionamentoPage(frac: e.Item as Classes.Galrivan.Fracionamento), false);
         }
 
         private void Filtrar()

@@ -1,4 +1,3 @@
-using FenreNix.Classes.ApontamentoTarefa;
 using FenreNix.Classes.Galrivan;
 using FenreNix.Implementacoes.ViewsPersonalizadas;
 using FenreNix.Ws;

@@ -1,7 +1,4 @@
-using FenreNix.Classes.Lsk;
 using FenreNix.Classes.Galrivan;
-using FenreNix.Implementacoes.Comum;
-using FenreNix.Implementacoes.Progress;
 using FenreNix.Implementacoes.ViewsPersonalizadas;
 using FenreNix.Ws;
 using System;

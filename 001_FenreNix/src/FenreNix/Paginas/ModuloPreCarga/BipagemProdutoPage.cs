@@ -1,16 +1,13 @@
 using FenreNix.Classes;
 using FenreNix.Implementacoes;
 using FenreNix.Implementacoes.ViewsPersonalizadas;
-using FenreNix.Servicos;
 using FenreNix.Ws;
 using AppWms.Classes;
 using AppWms.Classes.Galrivan;
-using AppWms.Implementacoes.ValidationRules;
 using AppWms.Models;
 using System;
 using System.Collections.Generic;
 using Xamarin.Forms;
-using WeldavikWmsWebServiceAuth;
 
 namespace FenreNix.Paginas.ModuloPreCarga
 {

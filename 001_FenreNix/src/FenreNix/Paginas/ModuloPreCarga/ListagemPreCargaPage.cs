@@ -1,6 +1,4 @@
 using FenreNix.Classes;
-using FenreNix.Classes.Utils;
-using FenreNix.Paginas.ModuloRecebimento;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,6 +4,7 @@ using FenreNix.Classes;
 using FenreNix.Ws;
 using AppWms.Classes;
 using System.Threading.Tasks;
+using Xamarin.Forms;
 using ZXing.Net.Mobile.Forms;
 using FenreNix.Models.Scanner.PreCarga;
 using FenreNix.Models.Scanner.Produto;

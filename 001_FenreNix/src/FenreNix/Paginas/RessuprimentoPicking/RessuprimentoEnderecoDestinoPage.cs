@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using FenreNix.Ws;
-using AppWms.Bll;
 using AppWms.Classes;
 using Xamarin.Forms;
 using ZXing.Mobile;

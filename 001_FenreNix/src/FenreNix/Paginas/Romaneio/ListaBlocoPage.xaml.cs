@@ -1,4 +1,3 @@
-using FenreNix.Paginas.Principal;
 using FenreNix.Ws;
 using AppWms;
 using AppWms.Classes;

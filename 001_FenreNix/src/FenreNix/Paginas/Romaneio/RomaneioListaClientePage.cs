@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using _Classes;
 using Newtonsoft.Json;
 using Xamarin.Essentials;
 using Xamarin.Forms;

@@ -1,4 +1,3 @@
-using FenreNix.Paginas.Login;
 using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;

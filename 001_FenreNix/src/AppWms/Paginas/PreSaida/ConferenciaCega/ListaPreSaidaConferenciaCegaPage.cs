@@ -167,15 +167,15 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
                 {
                     Label lblNfSaida = new Label();
                     lblNfSaida.SetBinding(Label.TextProperty, "NfPreSaidaApres");
-                    lblNfSaida.FontSize = Device.GetNamedSize(size: NamedSize.Medium, type: typeof(Label));
+                    lblNfSaida.FontSize = Device.GetNamedSize(size: NamedSize.Medium, targetElementType: typeof(Label));
 
                     Label lblCliente = new Label();
                     lblCliente.SetBinding(Label.TextProperty, "ClienteApres");
-                    lblCliente.FontSize = Device.GetNamedSize(size: NamedSize.Small, type: typeof(Label));
+                    lblCliente.FontSize = Device.GetNamedSize(size: NamedSize.Small, targetElementType: typeof(Label));
 
                     Label lblData = new Label();
                     lblData.SetBinding(Label.TextProperty, "DataApres");
-                    lblData.FontSize = Device.GetNamedSize(size: NamedSize.Small, type: typeof(Label));
+                    lblData.FontSize = Device.GetNamedSize(size: NamedSize.Small, targetElementType: typeof(Label));
 
                     return new ViewCell
                     {

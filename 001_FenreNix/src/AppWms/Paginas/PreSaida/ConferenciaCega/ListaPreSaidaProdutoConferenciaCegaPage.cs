@@ -1,5 +1,4 @@
 using AppWms.Classes;
-using AppWms.Classes.Enum;
 using AppWms.Classes.Galrivan;
 using AppWms.Paginas.Etiqueta;
 using AppWms.Paginas.PreEntrada;
@@ -10,7 +9,6 @@ using FenreNix.Implementacoes.ViewsPersonalizadas;
 using FenreNix.Paginas.Etiqueta;
 using FenreNix.Paginas.Expedicao;
 using FenreNix.Paginas.PreSaida;
-using FenreNix.Paginas.PreSaida.ConferenciaCega;
 using FenreNix.Ws;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,6 @@
 using FenreNix;
 using FenreNix.Implementacoes.Mediators;
-using FenreNix.Implementacoes.MediatorsEVDERIA;
 using FenreNix.Implementacoes.ViewsPersonalizadas;
-using FenreNix.IntegracaoWs_EVDERIA.Entidades;
 using FenreNix.Models;
 using FenreNix.Models.DTOsProcedimentos;
 using FenreNix.Paginas.PreSaida;

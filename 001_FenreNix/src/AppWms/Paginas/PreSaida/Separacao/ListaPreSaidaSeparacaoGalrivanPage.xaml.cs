@@ -263,7 +263,7 @@ namespace AppWms.Paginas.PreSaida.Separacao
                         if (_lista[i].SaidaCodigo == codPreSaida)
                         {
                             //verifica se o cliente possui inventario aberto.
-                            if (await new InventarioWs().VerificaInventarioAbertoCliente(_lista[i].IdCliente))
+                            if (await new InventarioWs().VerificaInventarioAbertoCliente(_lista[i].IdCliente, 0, 0))
                             {
                                 Util.ExibeMensagem("Inventário Aberto", "Não é possível realizar o processo de separação para este cliente, pois ele possui um inventário aberto");
                                 return;
