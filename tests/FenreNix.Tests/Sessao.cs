@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using FenreNix.Host;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FenreNix.Tests
+{
+    /// <summary>
+    /// One run of the app as a user has it: the server stand-in on a free loopback port, the app
+    /// started through the host's driver on a fresh data folder.
+    /// </summary>
+    public sealed class Sessao : IDisposable
+    {
+        public WebApplication Servidor { get; }
+        public Driver App { get; private set; }
+        public string Endereco { get; }
+        public string Dados { get; }
+        public string Tela { get; private set; }
+
+        public Sessao(string versao = null)
+        {
+            Servidor = WmsServer.Program.Build(new[] { "--urls", "http://127.0.0.1:0" }, out _);
+            Servidor.StartAsync().GetAwaiter().GetResult();
+            Endereco = new Uri(Servidor.Urls.First()).Authority;
+            Dados = Path.Combine(Path.GetTempPath(), "fenrenix-" + Guid.NewGuid().ToString("N"));
+            Iniciar(versao);
+        }
+
+        /// <summary>Starts the app (again) on the same data folder, as a phone does after a restart.</summary>
+        public void Iniciar(string versao = null)
+        {
+            App?.Dispose();
+            var config = new Config { DiretorioDb = Dados };
+            if (versao != null)
+                config.VersionNumber = versao;
+            App = Driver.Start(config);
+            Tela = App.Screen();
+        }
+
+        /// <summary>Runs the commands in order and keeps the last screen.</summary>
+        public string Rodar(params string[] comandos)
+        {
+            foreach (var comando in comandos)
+                Tela = App.Run(comando);
+            return Tela;
+        }
+
+        /// <summary>Saves the server's address on "Dados de Conexão" from the first screen.</summary>
+        public string Conectar() => Rodar("answer Ok", "tap 3", "type 2 " + Endereco, "tap 5", "answer Ok");
+
+        /// <summary>Connects and logs in.</summary>
+        public string Entrar(string login, string senha) => Conectar() + Rodar("type 2 " + login, "type 3 " + senha, "tap 4");
+
+        public void Dispose()
+        {
+            App?.Dispose();
+            Servidor.StopAsync().GetAwaiter().GetResult();
+            try { Directory.Delete(Dados, true); } catch (IOException) { }
+        }
+    }
+}
