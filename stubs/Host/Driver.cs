@@ -320,7 +320,7 @@ namespace FenreNix.Host
             output.AppendLine("== " + (string.IsNullOrEmpty(page.Title) ? "(no title)" : page.Title) + " [" + page.GetType().Name + (modal ? ", modal" : "") + "] ==");
             _lines = Walk(page);
             foreach (var line in _lines)
-                output.AppendLine(new string(' ', 2 * line.Depth) + (line.Number > 0 ? line.Number.ToString().PadLeft(3) + " " : "    ") + line.Text);
+                output.AppendLine(new string(' ', 2 * line.Depth) + (line.Number > 0 ? line.Number.ToString().PadLeft(3) + " " : "    ") + (line.Text ?? "").Replace("\r\n", " / ").Replace("\n", " / ").TrimEnd(' ', '/'));
             _toolbar = page.ToolbarItems.ToList();
             if (_toolbar.Count > 0)
                 output.AppendLine("Toolbar: " + string.Join(" | ", _toolbar.Select((item, i) => (i + 1) + " " + (string.IsNullOrEmpty(item.Text) ? "''" : item.Text))));

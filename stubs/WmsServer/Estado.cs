@@ -9,10 +9,44 @@ namespace WmsServer
         public Empresa Empresa { get; set; } = new Empresa();
         public List<Usuario> Usuarios { get; set; } = new();
         public List<Cliente> Clientes { get; set; } = new();
+        public List<Produto> Produtos { get; set; } = new();
+        public List<Endereco> Enderecos { get; set; } = new();
+        public List<Saldo> Saldos { get; set; } = new();
+        public List<Countback> Countbacks { get; set; } = new();
+        public List<Impressora> Impressoras { get; set; } = new();
+        public List<Suprimento> Suprimentos { get; set; } = new();
+
+        int _proximoCodigo = 1000;
+
+        /// <summary>A new id for a record made by a write.</summary>
+        public int NovoCodigo() => ++_proximoCodigo;
+
+        public Cliente Cliente(int id) => Clientes.FirstOrDefault(c => c.IdCliente == id) ?? new Cliente();
+        public Produto Produto(int id) => Produtos.FirstOrDefault(p => p.IdProduto == id);
+        public Endereco Endereco(long codigo) => Enderecos.FirstOrDefault(e => e.Codigo == codigo);
+
+        /// <summary>Stock of a product at an address (all lots), or of every product there when idProduto is 0.</summary>
+        public IEnumerable<Saldo> SaldosEm(long codEndereco, int idProduto = 0)
+            => Saldos.Where(s => s.CodEndereco == codEndereco && (idProduto == 0 || s.IdProduto == idProduto) && s.Quantidade > 0);
+
+        /// <summary>Adds (or, negative, takes) stock of one lot at an address.</summary>
+        public Saldo Movimentar(long codEndereco, int idProduto, string lote, string validade, decimal quantidade, string nf = "")
+        {
+            var saldo = Saldos.FirstOrDefault(s => s.CodEndereco == codEndereco && s.IdProduto == idProduto && (s.Lote ?? "") == (lote ?? "") && (s.Validade ?? "") == (validade ?? ""));
+            if (saldo == null)
+            {
+                saldo = new Saldo { CodEndereco = codEndereco, IdProduto = idProduto, Lote = lote ?? "", Validade = validade ?? "", NfEntrada = nf ?? "" };
+                Saldos.Add(saldo);
+            }
+            saldo.Quantidade += quantidade;
+            Log($"saldo do produto {idProduto} lote '{saldo.Lote}' no endereço {codEndereco}: {saldo.Quantidade}");
+            return saldo;
+        }
 
         public static Estado Carregar(string arquivo)
         {
             var estado = JsonSerializer.Deserialize<Estado>(File.ReadAllText(arquivo), Http.Json);
+            estado._proximoCodigo = 100000;
             Console.WriteLine($"dados: {arquivo} ({estado.Usuarios.Count} usuários, {estado.Clientes.Count} clientes)");
             return estado;
         }
@@ -57,5 +91,122 @@ namespace WmsServer
         public string TipoEtiquetaPadrao { get; set; } = "";
         public bool EnderecamentoRestrito { get; set; }
         public bool PermiteSaidaRealApp { get; set; }
+        public string TipoCliente { get; set; } = "";
+        public bool ExigirCountBack { get; set; }
+        public bool PermitirRessuprimentoParcialPicking { get; set; }
     }
 }
+
+    public class CodigoBarras
+    {
+        public string Codigo { get; set; } = "";
+        public string Marca { get; set; } = "";
+        public uint Quantidade { get; set; } = 1;
+        public string Fabricante { get; set; } = "";
+        public string Embalagem { get; set; } = "";
+    }
+
+    public class Produto
+    {
+        public int IdProduto { get; set; }
+        public int IdCliente { get; set; }
+        public string CodProduto { get; set; } = "";
+        public string Descricao { get; set; } = "";
+        public string Referencia { get; set; } = "";
+        public string UnidadeMedida { get; set; } = "UN";
+        public bool ControladoPorLote { get; set; }
+        public bool ControladoPorValidade { get; set; }
+        public bool PreencherDadosApp { get; set; }
+        public int QuantidadeShelfLife { get; set; }
+        public int CodCategoriaArmazenamento { get; set; }
+        public string Categoria { get; set; } = "";
+        public string TipoEtiquetaPadrao { get; set; } = "";
+        public string Imagem { get; set; } = "";
+        public bool NaoExigirCountBack { get; set; }
+        public List<CodigoBarras> CodigosBarras { get; set; } = new();
+    }
+
+    public class Endereco
+    {
+        public long Codigo { get; set; }
+        public short CodigoGalpao { get; set; } = 1;
+        public string Galpao { get; set; } = "";
+        public string Rua { get; set; } = "";
+        public string Fileira { get; set; } = "";
+        public string Bloco { get; set; } = "";
+        public string Nivel { get; set; } = "";
+        public string CodigoBarras { get; set; } = "";
+        public int CodCategoriaArmazenamento { get; set; }
+        public string Categoria { get; set; } = "";
+        public int CodCliente { get; set; }
+        public List<int> ListaCodClienteCompartilhamento { get; set; } = new();
+        public bool Bloqueado { get; set; }
+        public string MotivoBloqueio { get; set; } = "";
+        public bool Picking { get; set; }
+        public bool Expedicao { get; set; }
+
+        public string Descricao => $"{Galpao}>{Rua}>{Fileira}>{Bloco}>{Nivel}";
+    }
+
+    public class Saldo
+    {
+        public long CodEndereco { get; set; }
+        public int IdProduto { get; set; }
+        public string Lote { get; set; } = "";
+        /// <summary>yyyy-MM-dd, or empty.</summary>
+        public string Validade { get; set; } = "";
+        public decimal Quantidade { get; set; }
+        public decimal Reservado { get; set; }
+        public string NfEntrada { get; set; } = "";
+        public long IdEntradaItem { get; set; }
+    }
+
+    public class Countback
+    {
+        public int Codigo { get; set; }
+        public int CodUsuario { get; set; }
+        public int CodCliente { get; set; }
+        public int CodProduto { get; set; }
+        public long CodEndereco { get; set; }
+        public string Origem { get; set; } = "";
+        public bool Finalizado { get; set; }
+        public bool Divergencia { get; set; }
+        public List<CountbackContagem> Contagens { get; set; } = new();
+    }
+
+    public class CountbackContagem
+    {
+        public int Codigo { get; set; }
+        public int CodigoCountback { get; set; }
+        public string DataHoraContagem { get; set; } = "";
+        public decimal QtdContado { get; set; }
+        public string Lote { get; set; } = "";
+        public string DataValidade { get; set; } = "";
+    }
+
+    public class Impressora
+    {
+        public ushort IdImpressora { get; set; }
+        public string Nome { get; set; } = "";
+        public string EnderecoRede { get; set; } = "";
+        public int Densidade { get; set; }
+    }
+
+    public class Suprimento
+    {
+        public int Codigo { get; set; }
+        public int CodCliente { get; set; }
+        public int IdProduto { get; set; }
+        public string Lote { get; set; } = "";
+        public string DataValidade { get; set; } = "";
+        public decimal Quantidade { get; set; }
+        public long CodEnderecoOrigem { get; set; }
+        public long CodEnderecoDestino { get; set; }
+        public int CodUsuarioSuprimento { get; set; }
+        public DateTime DataHoraBipagemOrigemColeta { get; set; }
+        public DateTime DataHoraBipagemProduto { get; set; }
+        public DateTime DataHoraBipagemDestino { get; set; }
+        public decimal QuantidadeExecutada { get; set; }
+        public string StatusFinalizacao { get; set; } = "";
+        public bool Realizado { get; set; }
+    }

@@ -44,6 +44,7 @@ namespace WmsServer
                 Console.WriteLine(context.Request.Method + " " + context.Request.Path + context.Request.QueryString);
                 await next();
             });
+            app.UseRouting();
             Rotas.Mapear(app, estado);
             return app;
         }

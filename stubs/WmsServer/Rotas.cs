@@ -6,6 +6,8 @@ namespace WmsServer
         public static void Mapear(WebApplication app, Estado estado)
         {
             Sessao(app, estado);
+            Countback(app, estado);
+            Suprimento(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)

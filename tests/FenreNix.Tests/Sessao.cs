@@ -49,11 +49,42 @@ namespace FenreNix.Tests
             return Tela;
         }
 
+        /// <summary>The number of the first element on the screen whose line holds the text.</summary>
+        public int Num(string trecho)
+        {
+            foreach (var linha in Tela.Split('\n'))
+            {
+                var partes = linha.Trim().Split(' ', 2);
+                if (partes.Length == 2 && int.TryParse(partes[0], out int n) && partes[1].Contains(trecho))
+                    return n;
+            }
+            throw new Xunit.Sdk.XunitException("no element '" + trecho + "' on the screen:\n" + Tela);
+        }
+
+        /// <summary>Taps the element whose line holds the text.</summary>
+        public string Tocar(string trecho) => Rodar("tap " + Num(trecho));
+
+        /// <summary>Types into the field whose line holds the text (e.g. its placeholder "[Qtde.]").</summary>
+        public string Digitar(string campo, string texto) => Rodar("type " + Num(campo) + " " + texto);
+
         /// <summary>Saves the server's address on "Dados de Conexão" from the first screen.</summary>
-        public string Conectar() => Rodar("answer Ok", "tap 3", "type 2 " + Endereco, "tap 5", "answer Ok");
+        public string Conectar()
+        {
+            Rodar("answer Ok");
+            Tocar("Button: Dados de Conexão");
+            Digitar("Entry []", Endereco);
+            Tocar("Button: Salvar");
+            return Rodar("answer Ok");
+        }
 
         /// <summary>Connects and logs in.</summary>
-        public string Entrar(string login, string senha) => Conectar() + Rodar("type 2 " + login, "type 3 " + senha, "tap 4");
+        public string Entrar(string login, string senha)
+        {
+            Conectar();
+            Digitar("[Login]", login);
+            Digitar("[Senha]", senha);
+            return Tocar("Button: Entrar");
+        }
 
         public void Dispose()
         {

@@ -17,7 +17,8 @@ namespace AppWms.Models
         {
             IConfig config = DependencyService.Get<IConfig>();
 
-            _conexao = new SQLiteConnection(System.IO.Path.Combine(config.DiretorioDb, "bancoDados.db3"));
+            // DataHora is stored as yyyy-MM-dd... text, not ticks, so Delete can compare it with a date.
+            _conexao = new SQLiteConnection(System.IO.Path.Combine(config.DiretorioDb, "bancoDados.db3"), storeDateTimeAsTicks: false);
 			_comando = new SQLiteCommand(_conexao);
 
 			_conexao.CreateTable<LogRequisicao>();
@@ -30,8 +31,8 @@ namespace AppWms.Models
 
 		public void Delete()
 		{
-			// Removes entries older than three days. The string comparison works only while
-			// DataHora sorts as text in yyyy-MM-dd order.
+			// Removes entries older than three days: DataHora is stored as text (see the
+			// constructor), which sorts in yyyy-MM-dd order.
 			_comando.CommandText = "Delete From LogRequisicao Where DataHora < '" + DateTime.Now.AddDays(-3).ToString("yyyy-MM-dd") + "'";
 			_comando.ExecuteNonQuery();
 		}
