@@ -51,7 +51,6 @@ namespace FenreNix.Host
         readonly ActivityListener _httpListener;
         readonly object _subscriber = new object();
         int _http;
-        long _timers = long.MaxValue;
         Page _visible;
         VisualElement _focused;
         List<Line> _lines = new List<Line>();
@@ -260,42 +259,66 @@ namespace FenreNix.Host
 
         /// <summary>
         /// Waits until the UI thread has had nothing to do, and no request has been in flight,
-        /// for a short while, and the app's timers (Task.Delay before a focus, say) have run out:
-        /// what a user sees as a settled screen. Timers that outlive a second are taken as
-        /// background ones and waited on no more.
+        /// for a short while, and the app's pending Task.Delay calls (a delay before a focus, say)
+        /// have run out: what a user sees as a settled screen.
         /// </summary>
         public void WaitIdle(int timeoutMs = 90000)
         {
-            const int quietMs = 150, timersMs = 1000;
+            const int quietMs = 150;
             var clock = Stopwatch.StartNew();
             long lastPosted = -1;
-            long quietSince = 0, timersSince = -1;
+            long quietSince = 0;
             while (clock.ElapsedMilliseconds < timeoutMs)
             {
-                bool idle = _ui.IsIdle(out long posted) && Volatile.Read(ref _http) == 0;
+                bool idle = _ui.IsIdle(out long posted) && Volatile.Read(ref _http) == 0 && PendingDelays() == 0;
                 if (!idle || posted != lastPosted)
                 {
                     lastPosted = posted;
                     quietSince = clock.ElapsedMilliseconds;
-                    timersSince = -1;
                 }
                 else if (clock.ElapsedMilliseconds - quietSince >= quietMs)
-                {
-                    // Clients the app dropped keep a pool timer until they are collected.
-                    GC.Collect();
-                    GC.WaitForPendingFinalizers();
-                    GC.Collect();
-                    long timers = Timer.ActiveCount;
-                    if (timersSince < 0)
-                        timersSince = clock.ElapsedMilliseconds;
-                    if (timers <= _timers || clock.ElapsedMilliseconds - timersSince >= timersMs)
-                    {
-                        _timers = timers;
-                        return;
-                    }
-                    Thread.Sleep(45);
-                }
+                    return;
                 Thread.Sleep(5);
+            }
+        }
+
+        /// <summary>Whether a task's continuation is the app's own code (its async methods live in FenreNix).</summary>
+        static bool AwaitedByApp(object continuation)
+        {
+            if (continuation == null)
+                return false;
+            var names = continuation.GetType().FullName;
+            foreach (var field in continuation.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+                if (field.GetValue(continuation) is Delegate action)
+                    names += action.Target?.GetType().FullName;
+            return names.Contains("FenreNix, Version=");
+        }
+
+        static readonly Type TimerQueueType = typeof(Timer).Assembly.GetType("System.Threading.TimerQueue");
+        static readonly Type TimerQueueTimerType = typeof(Timer).Assembly.GetType("System.Threading.TimerQueueTimer");
+
+        /// <summary>The app's Task.Delay calls still waiting for their time, read from the runtime's timer queues.</summary>
+        static int PendingDelays()
+        {
+            try
+            {
+                const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+                var queues = (Array)TimerQueueType.GetProperty("Instances", all).GetValue(null);
+                int count = 0;
+                foreach (var queue in queues)
+                    foreach (var head in new[] { "_shortTimers", "_longTimers" })
+                        for (var timer = TimerQueueType.GetField(head, all).GetValue(queue); timer != null; timer = TimerQueueTimerType.GetField("_next", all).GetValue(timer))
+                        {
+                            var state = TimerQueueTimerType.GetField("_state", all).GetValue(timer);
+                            if (state != null && state.GetType().Name.Contains("DelayPromise") && !(bool)TimerQueueTimerType.GetField("_canceled", all).GetValue(timer)
+                                && AwaitedByApp(typeof(Task).GetField("m_continuationObject", all).GetValue(state)))
+                                count++;
+                        }
+                return count;
+            }
+            catch (Exception)
+            {
+                return 0;
             }
         }
 
@@ -404,7 +427,7 @@ namespace FenreNix.Host
                     Add("Editor [" + editor.Placeholder + "]: " + editor.Text + Flags(editor), editor);
                     return;
                 case Button button:
-                    Add("Button: " + button.Text + Flags(button), button);
+                    Add("Button: " + (string.IsNullOrEmpty(button.Text) && button.ImageSource != null ? "(image " + Source(button.ImageSource) + ")" : button.Text) + Flags(button), button);
                     return;
                 case ImageButton imageButton:
                     Add("ImageButton: " + Source(imageButton.Source) + Flags(imageButton), imageButton);

@@ -29,6 +29,19 @@ namespace WmsServer
         public IEnumerable<Saldo> SaldosEm(long codEndereco, int idProduto = 0)
             => Saldos.Where(s => s.CodEndereco == codEndereco && (idProduto == 0 || s.IdProduto == idProduto) && s.Quantidade > 0);
 
+        /// <summary>What pending orders hold of a stock row.</summary>
+        public decimal Reservado(Saldo s) => s.Reservado;
+
+        /// <summary>Prints a label on the console (the device a printer would be), or says why it can't.</summary>
+        public string Imprimir(ushort idImpressora, string tipo, string conteudo)
+        {
+            var impressora = Impressoras.FirstOrDefault(i => i.IdImpressora == idImpressora);
+            if (impressora == null)
+                return "Impressora não encontrada";
+            Console.WriteLine($"  [etiqueta {tipo} -> {impressora.Nome}] {conteudo}");
+            return "";
+        }
+
         /// <summary>Adds (or, negative, takes) stock of one lot at an address.</summary>
         public Saldo Movimentar(long codEndereco, int idProduto, string lote, string validade, decimal quantidade, string nf = "")
         {

@@ -8,6 +8,7 @@ namespace WmsServer
             Sessao(app, estado);
             Countback(app, estado);
             Suprimento(app, estado);
+            Produtos(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)
