@@ -15,6 +15,8 @@ namespace WmsServer
         public List<Countback> Countbacks { get; set; } = new();
         public List<Impressora> Impressoras { get; set; } = new();
         public List<Suprimento> Suprimentos { get; set; } = new();
+        public List<PreEntrada> PreEntradas { get; set; } = new();
+        public List<Inventario> Inventarios { get; set; } = new();
 
         int _proximoCodigo = 1000;
 
@@ -222,4 +224,90 @@ namespace WmsServer
         public decimal QuantidadeExecutada { get; set; }
         public string StatusFinalizacao { get; set; } = "";
         public bool Realizado { get; set; }
+    }
+
+    public class PreEntrada
+    {
+        public int EntradaCodigo { get; set; }
+        public int IdCliente { get; set; }
+        public string DataEntrada { get; set; } = "";
+        public string Nf { get; set; } = "";
+        public string NfFornecedor { get; set; } = "";
+        public string Fornecedor { get; set; } = "";
+        public bool EtiquetaPallet { get; set; }
+        public bool AguardandoShelfLife { get; set; }
+        public bool ConferenciaFinalizada { get; set; }
+        public bool ArmazenamentoFinalizado { get; set; }
+        public bool EntradaRealGerada { get; set; }
+        public int UsuarioConferencia { get; set; }
+        public int UsuarioArmazenamento { get; set; }
+        public List<PreEntradaItem> Itens { get; set; } = new();
+        public List<Conferencia> Conferencias { get; set; } = new();
+        public List<Armazenagem> Armazenagens { get; set; } = new();
+        public List<string> Pallets { get; set; } = new();
+        public List<string> Pendencias { get; set; } = new();
+    }
+
+    public class PreEntradaItem
+    {
+        public int IdProduto { get; set; }
+        public decimal Quantidade { get; set; }
+        public string Lote { get; set; } = "";
+        public string Validade { get; set; } = "";
+    }
+
+    public class Conferencia
+    {
+        public int IdConferencia { get; set; }
+        public int IdProduto { get; set; }
+        public string Ean { get; set; } = "";
+        public decimal Quantidade { get; set; }
+        public string Lote { get; set; } = "";
+        public string Validade { get; set; } = "";
+        public int CodUsuario { get; set; }
+        public string DataHora { get; set; } = "";
+        public string Pallet { get; set; } = "";
+        public bool PendenciaShelfLife { get; set; }
+    }
+
+    public class Armazenagem
+    {
+        public int IdProduto { get; set; }
+        public string Lote { get; set; } = "";
+        public string Validade { get; set; } = "";
+        public string Pallet { get; set; } = "";
+        public long CodEndereco { get; set; }
+        public decimal Quantidade { get; set; }
+        public int CodUsuario { get; set; }
+    }
+
+    public class Inventario
+    {
+        public int IdInventario { get; set; }
+        public int IdCliente { get; set; }
+        public string Descricao { get; set; } = "";
+        public string DataAbertura { get; set; } = "";
+        public bool Aberto { get; set; } = true;
+        public List<PosicaoInventario> Posicoes { get; set; } = new();
+    }
+
+    public class PosicaoInventario
+    {
+        public long CodEndereco { get; set; }
+        public string Status { get; set; } = "Pendente";
+        public int CodUsuario { get; set; }
+        public bool Recontagem { get; set; }
+        public List<int> ProdutosRecontagem { get; set; } = new();
+        public List<ContagemInventario> Contagens { get; set; } = new();
+    }
+
+    public class ContagemInventario
+    {
+        public int Codigo { get; set; }
+        public int IdProduto { get; set; }
+        public string Lote { get; set; } = "";
+        public string Validade { get; set; } = "";
+        public decimal Quantidade { get; set; }
+        public int CodUsuario { get; set; }
+        public bool Forcado { get; set; }
     }

@@ -97,6 +97,28 @@ namespace WmsServer
                     erro = e.Imprimir((ushort)c.I("idImpressora"), "QR", texto);
                 return erro;
             });
+
+            app.Get(e, "Enderecamento/ValidarCompatibilidadeCategoriaArmazenamento", c =>
+                Categorias(c.I("codCategArmazProduto"), c.I("codCategArmazEndereco")));
+
+            // Only the destination is sent: with nothing to compare it with, any address is compatible.
+            app.Get(e, "Enderecamento/ValidarCompatibilidadeCategArmazPosicaoCompleta", c => "");
+
+            app.Get(e, "Enderecamento/ValidarCategoriasArmazenamentoPreEntrada", c =>
+            {
+                var endereco = e.Endereco(c.L("codEnderecoDestino")) ?? new Endereco();
+                var pre = e.PreEntradas.FirstOrDefault(p => p.EntradaCodigo == c.I("codPreEntrada"));
+                if (pre == null)
+                    return "";
+                var pallet = c.Q("identificadorPallet");
+                return pre.Conferencias.Where(k => pallet == "" || k.Pallet == pallet)
+                    .Select(k => Categorias(e.Produto(k.IdProduto)?.CodCategoriaArmazenamento ?? 0, endereco.CodCategoriaArmazenamento))
+                    .FirstOrDefault(t => t != "") ?? "";
+            });
         }
+
+        /// <summary>"" when a product of one storage category may go to an address of the other.</summary>
+        static string Categorias(int produto, int endereco)
+            => produto == 0 || endereco == 0 || produto == endereco ? "" : $"Categoria de armazenamento do produto ({produto}) incompatível com a do endereço ({endereco}).";
     }
 }

@@ -9,6 +9,8 @@ namespace WmsServer
             Countback(app, estado);
             Suprimento(app, estado);
             Produtos(app, estado);
+            PreEntrada(app, estado);
+            Inventario(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)

@@ -34,6 +34,16 @@ namespace WmsServer
                 e.Clientes.FirstOrDefault(x => x.IdCliente == c.I("idCliente"))
                 ?? e.Clientes.FirstOrDefault(x => c.Q("cadastro") != "" && x.Cadastro == c.Q("cadastro"))
                 ?? new Cliente());
+
+            app.Get(e, "Cliente/VerificaClienteEnderecamentoRestrito", c => e.Cliente(c.I("idCliente")).EnderecamentoRestrito);
+
+            app.Get(e, "Cliente/VerificaEnderecoPertencenteCliente", c =>
+            {
+                var endereco = e.Endereco(c.L("codEnderecamento"));
+                return endereco != null && (endereco.CodCliente == c.I("idCliente") || endereco.ListaCodClienteCompartilhamento.Contains(c.I("idCliente")));
+            });
+
+            app.Get(e, "Cliente/PermiteGerarSaidaRealViaApp", c => Resposta(true, "", e.Cliente(c.I("idCliente")).PermiteSaidaRealApp));
         }
     }
 }
