@@ -285,19 +285,22 @@ namespace WmsServer
     {
         public int IdInventario { get; set; }
         public int IdCliente { get; set; }
-        public string Descricao { get; set; } = "";
         public string DataAbertura { get; set; } = "";
+        public bool ComAjuste { get; set; }
+        public bool PorProduto { get; set; }
+        public List<int> Produtos { get; set; } = new();
         public bool Aberto { get; set; } = true;
         public List<PosicaoInventario> Posicoes { get; set; } = new();
     }
 
     public class PosicaoInventario
     {
+        public int IdPosicao { get; set; }
         public long CodEndereco { get; set; }
-        public string Status { get; set; } = "Pendente";
+        public int Contagem { get; set; } = 1;
+        public string DataHoraInicio { get; set; } = "";
         public int CodUsuario { get; set; }
-        public bool Recontagem { get; set; }
-        public List<int> ProdutosRecontagem { get; set; } = new();
+        public bool Finalizada { get; set; }
         public List<ContagemInventario> Contagens { get; set; } = new();
     }
 
