@@ -1,0 +1,72 @@
+using Xunit;
+
+namespace FenreNix.Tests
+{
+    public class InventarioTests
+    {
+        static Sessao Enderecos()
+        {
+            var s = new Sessao();
+            s.Entrar("ana", "123");
+            s.Tocar("Button: Inventário");
+            s.Rodar("item " + s.Num("ListView") + " 1");
+            return s;
+        }
+
+        static Sessao Contagem()
+        {
+            var s = Enderecos();
+            s.Digitar("Entry [", "106");
+            s.Rodar("enter 1", "answer Sim");
+            return s;
+        }
+
+        [Fact]
+        public void ContaAPosicaoExcluiRecontaEFinaliza()
+        {
+            using var s = Contagem();
+            Assert.Contains("[InventarioContagemPage]", s.Tela);
+            s.Digitar("[EAN, GS1]", "7890000000215");
+            s.Digitar("[Qtde.]", "11");
+            s.Tocar("Button: Adicionar");
+            Assert.Contains("Alert: Sucesso | Produto adicionado ao inventário com sucesso", s.Tela);
+            s.Rodar("answer Ok", "menu 2");
+            Assert.Contains("Quantidade: 11", s.Tela);
+            s.Rodar("item 1 1");
+            s.Rodar("answer Sim");
+            Assert.Contains("Contagem excluída com sucesso", s.Tela);
+            s.Rodar("answer Ok");
+            Assert.DoesNotContain("Quantidade: 11", s.Tela);
+            s.Rodar("menu 1");
+
+            s.Digitar("[EAN, GS1]", "7890000000215");
+            s.Digitar("[Qtde.]", "12");
+            s.Tocar("Button: Adicionar");
+            s.Rodar("answer Ok");
+            s.Tocar("Button: Finalizar");
+            s.Rodar("answer Sim");
+            Assert.Contains("Alert: Sucesso | Operação realizada com sucesso", s.Tela);
+            s.Rodar("answer Ok");
+            Assert.Contains("[ListaEnderecoInventarioPage]", s.Tela);
+            Assert.Contains("G2>R1>F1>B2>N1", s.Tela);
+            Assert.DoesNotContain("G2>R1>F1>B1>N1", s.Tela);
+        }
+
+        [Fact]
+        public void SemInventarioAbertoOuEnderecoForaDoInventarioOuSemQuantidadeSaoRecusados()
+        {
+            using (var s = Enderecos())
+            {
+                s.Digitar("Entry [", "9999");
+                s.Rodar("enter 1");
+                Assert.Contains("Endereço indisponível nesse inventário", s.Tela);
+            }
+            using (var s = Contagem())
+            {
+                s.Digitar("[EAN, GS1]", "7890000000215");
+                s.Tocar("Button: Adicionar");
+                Assert.Contains("Informe a quantidade do produto", s.Tela);
+            }
+        }
+    }
+}
