@@ -17,6 +17,11 @@ namespace WmsServer
         public List<Suprimento> Suprimentos { get; set; } = new();
         public List<PreEntrada> PreEntradas { get; set; } = new();
         public List<Inventario> Inventarios { get; set; } = new();
+        public List<PreSaida> PreSaidas { get; set; } = new();
+        public List<Volume> Volumes { get; set; } = new();
+        public List<Expedicao> Expedicoes { get; set; } = new();
+        public List<Embarque> Embarques { get; set; } = new();
+        public List<Transportadora> Transportadoras { get; set; } = new();
 
         int _proximoCodigo = 1000;
 
@@ -313,4 +318,116 @@ namespace WmsServer
         public decimal Quantidade { get; set; }
         public int CodUsuario { get; set; }
         public bool Forcado { get; set; }
+    }
+
+    public class PreSaida
+    {
+        public int SaidaCodigo { get; set; }
+        public int IdCliente { get; set; }
+        public string Nf { get; set; } = "";
+        public string Pedido { get; set; } = "";
+        public string DataSaida { get; set; } = "";
+        public bool ComSeparacao { get; set; } = true;
+        public bool ComConferenciaCega { get; set; }
+        public bool ComExpedicao { get; set; }
+        public bool EtiquetaPallet { get; set; }
+        public bool FinalizacaoPalletHabilitada { get; set; }
+        public bool ShelfLifePendente { get; set; }
+        public string Status { get; set; } = "Aguardando Separação";
+        public int UsuarioSeparacao { get; set; }
+        public int UsuarioConferencia { get; set; }
+        public int QtdVolumes { get; set; }
+        public bool SaidaRealGerada { get; set; }
+        public List<PreSaidaItem> Itens { get; set; } = new();
+        public List<Separacao> Separacoes { get; set; } = new();
+        public List<Separacao> Conferencias { get; set; } = new();
+        public List<PalletSaida> Pallets { get; set; } = new();
+    }
+
+    public class PreSaidaItem
+    {
+        public int IdPreSaidaItem { get; set; }
+        public int IdProduto { get; set; }
+        public decimal Quantidade { get; set; }
+        public string Lote { get; set; } = "";
+        public string Validade { get; set; } = "";
+        public long CodEndereco { get; set; }
+        public string Reabastecimento { get; set; } = "";
+    }
+
+    /// <summary>A pick (or, in Conferencias, a blind-check count) of a pre-shipment.</summary>
+    public class Separacao
+    {
+        public int Id { get; set; }
+        public int IdProduto { get; set; }
+        public string Ean { get; set; } = "";
+        public string Lote { get; set; } = "";
+        public string Validade { get; set; } = "";
+        public decimal Quantidade { get; set; }
+        public string Pallet { get; set; } = "";
+        public long CodEndereco { get; set; }
+        public int CodUsuario { get; set; }
+        public string DataHora { get; set; } = "";
+    }
+
+    public class PalletSaida
+    {
+        public string Identificador { get; set; } = "";
+        public bool SeparacaoFechada { get; set; }
+        public string Situacao { get; set; } = "";
+    }
+
+    public class Volume
+    {
+        public int Id { get; set; }
+        public int SaidaCodigo { get; set; }
+        public int IdCliente { get; set; }
+        public int NumeroVolume { get; set; }
+        public int QuantidadeVolume { get; set; }
+        public string NumeroNfe { get; set; } = "";
+        public string Pedido { get; set; } = "";
+        public int IdExpedicao { get; set; }
+        public int IdEmbarque { get; set; }
+    }
+
+    public class Expedicao
+    {
+        public int IdExpedicao { get; set; }
+        public int IdCliente { get; set; }
+        public DateTime DataHoraGeracao { get; set; }
+        public DateTime DataPrevisaoEmbarque { get; set; }
+        public int IdUsuario { get; set; }
+        public int IdEmbarque { get; set; }
+    }
+
+    public class Embarque
+    {
+        public int IdEmbarque { get; set; }
+        public int IdExpedicao { get; set; }
+        public int IdCliente { get; set; }
+        public DateTime DataHoraGeracao { get; set; }
+        public int IdUsuario { get; set; }
+        public int IdTransportadora { get; set; }
+        public string NomeTransportadora { get; set; } = "";
+        public string NomeMotorista { get; set; } = "";
+        public string PlacaVeiculo { get; set; } = "";
+        public bool Finalizado { get; set; }
+    }
+
+    public class Transportadora
+    {
+        public int Id { get; set; }
+        public string Nome { get; set; } = "";
+        public string Cadastro { get; set; } = "";
+        public string TipoOperacao { get; set; } = "";
+        public List<Motorista> Motoristas { get; set; } = new();
+        public List<string> Veiculos { get; set; } = new();
+    }
+
+    public class Motorista
+    {
+        public int IdMotorista { get; set; }
+        public string Nome { get; set; } = "";
+        public string Cadastro { get; set; } = "";
+        public string Telefone { get; set; } = "";
     }

@@ -11,6 +11,8 @@ namespace WmsServer
             Produtos(app, estado);
             PreEntrada(app, estado);
             Inventario(app, estado);
+            PreSaida(app, estado);
+            Expedicao(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)

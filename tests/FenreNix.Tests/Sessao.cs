@@ -61,6 +61,17 @@ namespace FenreNix.Tests
             throw new Xunit.Sdk.XunitException("no element '" + trecho + "' on the screen:\n" + Tela);
         }
 
+        /// <summary>Taps the toolbar item with the text.</summary>
+        public string Menu(string texto)
+        {
+            foreach (var linha in Tela.Split('\n'))
+                if (linha.StartsWith("Toolbar: "))
+                    foreach (var item in linha.Substring(9).Split(" | "))
+                        if (item.Split(' ', 2)[1].Trim() == texto)
+                            return Rodar("menu " + item.Split(' ')[0]);
+            throw new Xunit.Sdk.XunitException("no toolbar item '" + texto + "':\n" + Tela);
+        }
+
         /// <summary>Taps the element whose line holds the text.</summary>
         public string Tocar(string trecho) => Rodar("tap " + Num(trecho));
 
