@@ -396,7 +396,8 @@ namespace FenreNix.Host
             if (element.IsFocused)
                 flags.Add("focused");
             if (element is View view && Tappable(view) && !(view is Button))
-                flags.Add("tap");
+                flags.Add(view.GestureRecognizers.OfType<TapGestureRecognizer>().Any(r => r.NumberOfTapsRequired == 2)
+                    ? (view.GestureRecognizers.OfType<TapGestureRecognizer>().Any(r => r.NumberOfTapsRequired <= 1) ? "tap, double tap" : "double tap") : "tap");
             return flags.Count > 0 ? " (" + string.Join(", ", flags) + ")" : "";
         }
 
@@ -623,7 +624,8 @@ namespace FenreNix.Host
             {
                 case "tap":
                     line = Element(args[0], out refusal);
-                    return line == null ? refusal : Tap(line);
+                    int taps = args.Length > 1 && args[1].Trim() == "2" ? 2 : 1;
+                    return line == null ? refusal : Tap(line, taps);
                 case "type":
                     line = Element(args[0], out refusal);
                     if (line == null)
@@ -713,7 +715,8 @@ namespace FenreNix.Host
             }
         }
 
-        string Tap(Line line)
+        /// <summary>A tap, or with taps 2 a double tap (only the recognizers that ask for two taps fire).</summary>
+        string Tap(Line line, int taps)
         {
             switch (line.Target)
             {
@@ -739,9 +742,12 @@ namespace FenreNix.Host
                     _ui.Invoke(() => ((IMenuItemController)menuItem).Activate());
                     return null;
                 case View view when Tappable(view):
+                    var recognizers = view.GestureRecognizers.OfType<TapGestureRecognizer>().Where(r => Math.Max(1, r.NumberOfTapsRequired) == taps).ToList();
+                    if (recognizers.Count == 0)
+                        return "element " + line.Number + " does not take " + (taps == 2 ? "a double tap" : "a single tap (try: tap " + line.Number + " 2)");
                     _ui.Invoke(() =>
                     {
-                        foreach (var recognizer in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+                        foreach (var recognizer in recognizers)
                             recognizer.SendTapped(view);
                     });
                     return null;
