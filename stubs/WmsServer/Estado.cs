@@ -22,6 +22,9 @@ namespace WmsServer
         public List<Expedicao> Expedicoes { get; set; } = new();
         public List<Embarque> Embarques { get; set; } = new();
         public List<Transportadora> Transportadoras { get; set; } = new();
+        public List<Derrubada> Derrubadas { get; set; } = new();
+        public bool ExigirBiparEnderecoDerrubada { get; set; }
+        public bool ExigirBiparEanDerrubada { get; set; }
 
         int _proximoCodigo = 1000;
 
@@ -430,4 +433,31 @@ namespace WmsServer
         public string Nome { get; set; } = "";
         public string Cadastro { get; set; } = "";
         public string Telefone { get; set; } = "";
+    }
+
+    public class Derrubada
+    {
+        public int Id { get; set; }
+        public int IdCliente { get; set; }
+        public int IdTransportadora { get; set; }
+        public List<string> ChavesAcesso { get; set; } = new();
+        public bool Impresso { get; set; }
+        public bool Iniciada { get; set; }
+        public bool Finalizada { get; set; }
+        public int IdUsuarioFinalizacao { get; set; }
+        public List<ItemDerrubada> Itens { get; set; } = new();
+    }
+
+    public class ItemDerrubada
+    {
+        public int IdItemPreSaida { get; set; }
+        public int IdPreSaida { get; set; }
+        public long CodEndereco { get; set; }
+        public int IdProduto { get; set; }
+        public string Lote { get; set; } = "";
+        public string Validade { get; set; } = "";
+        public int Qtd { get; set; }
+        public string NotaFiscalSaida { get; set; } = "";
+        public int Caixa { get; set; }
+        public int Status { get; set; }
     }

@@ -13,6 +13,7 @@ namespace WmsServer
             Inventario(app, estado);
             PreSaida(app, estado);
             Expedicao(app, estado);
+            Derrubada(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)

@@ -15,7 +15,7 @@ namespace FenreNix.Ws
             try
             {
                 var client = new HttpClient();
-                string urlCompleta = $"http://{App.UrlPrincipal}/Transportadora/ObtemListaMotoristaPorTransportadoraRomaneio?idRomaneio={idRomaneio}";
+                string urlCompleta = $"http://{App.UrlPrincipal.Replace("http://", "")}/Transportadora/ObtemListaMotoristaPorTransportadoraRomaneio?idRomaneio={idRomaneio}";
                 var response = await client.GetAsync(Uri.EscapeUriString(urlCompleta));
                 var result = await response.Content.ReadAsStringAsync();
 
@@ -34,7 +34,7 @@ namespace FenreNix.Ws
             try
             {
                 var client = new HttpClient();
-                string urlCompleta = $"{App.UrlPrincipal}/Transportadora/RetornaTipoOperacaoTransportadora?idTransportadora={idTransportadora}&idDerrubada={idDerrubada}";
+                string urlCompleta = $"http://{App.UrlPrincipal.Replace("http://", "")}/Transportadora/RetornaTipoOperacaoTransportadora?idTransportadora={idTransportadora}&idDerrubada={idDerrubada}";
                 var response = await client.GetAsync(Uri.EscapeUriString(urlCompleta));
                 var result = await response.Content.ReadAsStringAsync();
 
