@@ -23,6 +23,8 @@ namespace WmsServer
         public List<Embarque> Embarques { get; set; } = new();
         public List<Transportadora> Transportadoras { get; set; } = new();
         public List<Derrubada> Derrubadas { get; set; } = new();
+        public List<NotaFiscal> NotasFiscais { get; set; } = new();
+        public List<Romaneio> Romaneios { get; set; } = new();
         public bool ExigirBiparEnderecoDerrubada { get; set; }
         public bool ExigirBiparEanDerrubada { get; set; }
 
@@ -460,4 +462,34 @@ namespace WmsServer
         public string NotaFiscalSaida { get; set; } = "";
         public int Caixa { get; set; }
         public int Status { get; set; }
+    }
+
+    public class NotaFiscal
+    {
+        public string Chave { get; set; } = "";
+        public int QtdVolumes { get; set; }
+        public bool Conferida { get; set; }
+    }
+
+    public class Romaneio
+    {
+        public int Id { get; set; }
+        public int IdCliente { get; set; }
+        public int IdTransportadora { get; set; }
+        public string NomeMotorista { get; set; } = "";
+        public DateTime DataHora { get; set; }
+        public int IdUsuario { get; set; }
+        public long IdEnderecoExpedicao { get; set; }
+        public bool Finalizado { get; set; }
+        public List<RomaneioNota> Notas { get; set; } = new();
+        public string AssinaturaPng { get; set; } = "";
+        public string DocumentoAssinante { get; set; } = "";
+        public string NomeAssinante { get; set; } = "";
+    }
+
+    public class RomaneioNota
+    {
+        public string Chave { get; set; } = "";
+        public int Total { get; set; }
+        public int Lidos { get; set; }
     }

@@ -14,6 +14,7 @@ namespace WmsServer
             PreSaida(app, estado);
             Expedicao(app, estado);
             Derrubada(app, estado);
+            Romaneio(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)
