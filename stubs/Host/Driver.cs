@@ -47,7 +47,8 @@ namespace FenreNix.Host
         readonly List<Dialog> _dialogs = new List<Dialog>();
         readonly List<string> _notices = new List<string>();
         readonly ConditionalWeakTable<VisualElement, object> _watched = new ConditionalWeakTable<VisualElement, object>();
-        readonly ConditionalWeakTable<ItemsView, Dictionary<object, View>> _itemViews = new ConditionalWeakTable<ItemsView, Dictionary<object, View>>();
+        /// <summary>The row views a CollectionView made, for its current ItemsSource (a new source makes new rows).</summary>
+        readonly ConditionalWeakTable<ItemsView, Tuple<object, Dictionary<object, View>>> _itemViews = new ConditionalWeakTable<ItemsView, Tuple<object, Dictionary<object, View>>>();
         readonly ActivityListener _httpListener;
         readonly object _subscriber = new object();
         int _http;
@@ -528,9 +529,13 @@ namespace FenreNix.Host
                 else
                     lines.Add(new Line { Depth = depth + 1, Text = collection.EmptyView.ToString() });
             }
-            var views = _itemViews.GetOrCreateValue(collection);
-            foreach (var gone in views.Keys.Except(items).ToList())
-                views.Remove(gone);
+            if (!_itemViews.TryGetValue(collection, out var cache) || !ReferenceEquals(cache.Item1, collection.ItemsSource))
+            {
+                _itemViews.Remove(collection);
+                cache = Tuple.Create((object)collection.ItemsSource, new Dictionary<object, View>());
+                _itemViews.Add(collection, cache);
+            }
+            var views = cache.Item2;
             for (int i = 0; i < items.Count; i++)
             {
                 if (!views.TryGetValue(items[i], out var view))

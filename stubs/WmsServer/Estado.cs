@@ -25,6 +25,7 @@ namespace WmsServer
         public List<Derrubada> Derrubadas { get; set; } = new();
         public List<NotaFiscal> NotasFiscais { get; set; } = new();
         public List<Romaneio> Romaneios { get; set; } = new();
+        public List<Fracionamento> Fracionamentos { get; set; } = new();
         public bool ExigirBiparEnderecoDerrubada { get; set; }
         public bool ExigirBiparEanDerrubada { get; set; }
 
@@ -492,4 +493,28 @@ namespace WmsServer
         public string Chave { get; set; } = "";
         public int Total { get; set; }
         public int Lidos { get; set; }
+    }
+
+    public class Fracionamento
+    {
+        public int Codigo { get; set; }
+        public int CodCliente { get; set; }
+        public DateTime DataHora { get; set; }
+        public string NomeSolicitante { get; set; } = "";
+        public long CodEnderecamento { get; set; }
+        public int CodUsuarioMovimentacao { get; set; }
+        public int CodUsuarioLiberacao { get; set; }
+        public List<LinhaFracionamento> Movimentacoes { get; set; } = new();
+        public List<LinhaFracionamento> Armazenamentos { get; set; } = new();
+    }
+
+    public class LinhaFracionamento
+    {
+        public int IdProduto { get; set; }
+        public int Quantidade { get; set; }
+        /// <summary>Moved (movement lines) or stored (storage lines) so far.</summary>
+        public int Feito { get; set; }
+        public long IdEnderecamentoOrigem { get; set; }
+        public string Lote { get; set; } = "";
+        public string DataValidade { get; set; } = "";
     }

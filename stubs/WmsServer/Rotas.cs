@@ -15,6 +15,7 @@ namespace WmsServer
             Expedicao(app, estado);
             Derrubada(app, estado);
             Romaneio(app, estado);
+            Fracionamento(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)
