@@ -493,7 +493,7 @@ namespace FenreNix.Host
         void WalkList(ListView list, int depth, List<Line> lines)
         {
             var items = (list.ItemsSource ?? new object[0]).Cast<object>().ToList();
-            lines.Add(new Line { Depth = depth, Text = "ListView (" + items.Count + " rows; item N K)", Target = list });
+            lines.Add(new Line { Depth = depth, Text = "ListView (" + items.Count + " rows; item N K" + (list.IsPullToRefreshEnabled ? "; refresh N" : "") + ")", Target = list });
             if (list.Header is View header)
                 Walk(header, depth + 1, lines, 0);
             var templated = (ITemplatedItemsList<Cell>)list.TemplatedItems;
@@ -667,6 +667,14 @@ namespace FenreNix.Host
                     if (args.Length < 2 || !int.TryParse(args[1], out int k))
                         return "say which row: item N K";
                     return Item(line.Target, k);
+                case "refresh":
+                    line = Element(args[0], out refusal);
+                    if (line == null)
+                        return refusal;
+                    if (!(line.Target is ListView pulled) || !pulled.IsPullToRefreshEnabled)
+                        return "element " + args[0] + " is not a list that refreshes when pulled";
+                    _ui.Invoke(() => ((IListViewController)pulled).SendRefreshing());
+                    return null;
                 case "pick":
                     line = Element(args[0], out refusal);
                     if (line == null)
@@ -716,7 +724,7 @@ namespace FenreNix.Host
                     _ui.Invoke(() => pad.AddStroke(new[] { new Point(10, 40), new Point(30, 10), new Point(50, 40), new Point(70, 10), new Point(90, 40) }));
                     return null;
                 default:
-                    return "unknown command '" + verb + "' (tap, type, enter, item, pick, date, menu, answer, scan, photo, sign, back, show, quit)";
+                    return "unknown command '" + verb + "' (tap, type, enter, item, refresh, pick, date, menu, answer, scan, photo, sign, back, show, quit)";
             }
         }
 

@@ -26,6 +26,7 @@ namespace WmsServer
         public List<NotaFiscal> NotasFiscais { get; set; } = new();
         public List<Romaneio> Romaneios { get; set; } = new();
         public List<Fracionamento> Fracionamentos { get; set; } = new();
+        public List<PreCarga> PreCargas { get; set; } = new();
         public bool ExigirBiparEnderecoDerrubada { get; set; }
         public bool ExigirBiparEanDerrubada { get; set; }
 
@@ -517,4 +518,24 @@ namespace WmsServer
         public long IdEnderecamentoOrigem { get; set; }
         public string Lote { get; set; } = "";
         public string DataValidade { get; set; } = "";
+    }
+
+    public class PreCarga
+    {
+        public int Codigo { get; set; }
+        public int CodigoCliente { get; set; }
+        public string Status { get; set; } = "NOVA";
+        /// <summary>UTC.</summary>
+        public DateTime DataHora { get; set; }
+        public List<PreCargaItem> Itens { get; set; } = new();
+    }
+
+    public class PreCargaItem
+    {
+        public int Codigo { get; set; }
+        public int IdProduto { get; set; }
+        public string Lote { get; set; } = "";
+        public string DataValidade { get; set; } = "";
+        public long CodEndereco { get; set; }
+        public decimal Quantidade { get; set; }
     }

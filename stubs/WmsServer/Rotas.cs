@@ -16,6 +16,7 @@ namespace WmsServer
             Derrubada(app, estado);
             Romaneio(app, estado);
             Fracionamento(app, estado);
+            PreCarga(app, estado);
         }
 
         static void Get(this WebApplication app, Estado estado, string rota, Func<HttpContext, object> acao)
