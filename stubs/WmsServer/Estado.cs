@@ -349,6 +349,21 @@ namespace WmsServer
         public List<Separacao> Separacoes { get; set; } = new();
         public List<Separacao> Conferencias { get; set; } = new();
         public List<PalletSaida> Pallets { get; set; } = new();
+        /// <summary>An order that ships whole inbound pallets: its pallets, predefined.</summary>
+        public bool SaidaTotalNfEntrada { get; set; }
+        public List<ItemPallet> ItensPallet { get; set; } = new();
+    }
+
+    public class ItemPallet
+    {
+        public int IdItem { get; set; }
+        public string CodigoBarrasPallet { get; set; } = "";
+        public int IdProduto { get; set; }
+        public decimal Qtd { get; set; }
+        public bool Separado { get; set; }
+        public string Lote { get; set; } = "";
+        public string DataValidade { get; set; } = "";
+        public long IdEnderecamento { get; set; }
     }
 
     public class PreSaidaItem

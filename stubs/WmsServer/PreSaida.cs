@@ -63,7 +63,39 @@ namespace WmsServer
             app.Get(e, "PreSaidaGalrivan/PermitirUsuarioSeparacao", c =>
                 Permitir(Pre(c), c.I("codUsuario"), p => p.UsuarioSeparacao, p => p.UsuarioSeparacao = c.I("codUsuario")));
             app.Get(e, "PreSaidaGalrivan/VerificarAprovacaoShelfLifePreSaida", c => Pre(c)?.ShelfLifePendente ?? false);
-            app.Get(e, "PreSaidaGalrivan/VerificaTipoEntrada", c => false);
+            app.Get(e, "PreSaidaGalrivan/VerificaTipoEntrada", c => Pre(c)?.SaidaTotalNfEntrada ?? false);
+
+            List<object> ItensPallet(PreSaida p) => p.ItensPallet.Select(i =>
+            {
+                var produto = e.Produto(i.IdProduto) ?? new Produto();
+                return (object)new
+                {
+                    IdPreSaida = p.SaidaCodigo,
+                    i.IdItem,
+                    i.CodigoBarrasPallet,
+                    i.IdProduto,
+                    ProdutoCodigo = produto.CodProduto,
+                    ProdutoDescricao = produto.Descricao,
+                    i.Qtd,
+                    i.Separado,
+                    i.DataValidade,
+                    i.Lote,
+                    EAN = produto.CodigosBarras.FirstOrDefault()?.Codigo ?? "",
+                    IdEnderecamento = (int)i.IdEnderecamento,
+                };
+            }).ToList();
+
+            app.Get(e, "PreSaidaGalrivan/DetalhePreSaidaIdentPalletEntrada", c =>
+            {
+                var p = Pre(c, "idPreSaida");
+                if (p == null)
+                    return new { SaidaCodigo = 0, Pedido = "", DataSaida = DateTime.Today.ToString("yyyy-MM-dd"), Itens = new List<object>() };
+                return new { p.SaidaCodigo, p.IdCliente, Cliente = e.Cliente(p.IdCliente).Nome, p.Nf, p.Pedido, p.DataSaida, p.Status, Itens = ItensPallet(p) };
+            });
+
+            app.Get(e, "PreSaidaGalrivan/ListaItensPreSaida", c => Pre(c, "idPreSaida") is PreSaida p ? ItensPallet(p) : new List<object>());
+
+            app.Get(e, "PreSaidaGalrivan/VerificaStatusSeparacao", c => Pre(c)?.Status ?? "");
 
             app.Get(e, "PreSaidaGalrivan/ListaPreSaidaProdutoSeparacao", c =>
             {
@@ -129,6 +161,22 @@ namespace WmsServer
                 object Erro(string texto) => new { Sucesso = false, Mensagem = texto, Dados = (object)null, OcorreuExcecao = true };
                 if (p == null)
                     return Erro("Pré-saída não encontrada.");
+                if (p.SaidaTotalNfEntrada)
+                {
+                    // A whole inbound pallet is picked at once: every item on it.
+                    var doPallet = p.ItensPallet.Where(i => i.CodigoBarrasPallet == c.Q("identificadorPallet")).ToList();
+                    if (doPallet.Count == 0 || doPallet.All(i => i.Separado))
+                        return Erro("O pallet não pertence a esta pré-saída ou já foi separado.");
+                    foreach (var i in doPallet)
+                    {
+                        i.Separado = true;
+                        e.Movimentar(i.IdEnderecamento, i.IdProduto, i.Lote, i.DataValidade, -i.Qtd);
+                        p.Separacoes.Add(new Separacao { Id = e.NovoCodigo(), IdProduto = i.IdProduto, Lote = i.Lote, Validade = i.DataValidade, Quantidade = i.Qtd, Pallet = i.CodigoBarrasPallet, CodEndereco = i.IdEnderecamento, CodUsuario = c.I("codUsuario"), DataHora = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") });
+                    }
+                    p.Status = "Em Separação";
+                    e.Log($"pré-saída {p.SaidaCodigo}: pallet {c.Q("identificadorPallet")} separado");
+                    return Resposta(true);
+                }
                 var validade = DataIso(c.Q("validade"));
                 var quantidade = c.D("quantidade");
                 var item = p.Itens.FirstOrDefault(i => i.IdProduto == c.I("idProduto") && LoteNormal(i.Lote) == LoteNormal(c.Q("lote")) && i.Validade == validade && i.CodEndereco == c.L("idEnderecamento"));
@@ -337,7 +385,7 @@ namespace WmsServer
                     return new
                     {
                         IdConferencia = k.Id,
-                        IdPreSaidaItem = 0,
+                        IdPreSaidaItem = Pre(c).Itens.FirstOrDefault(i => i.IdProduto == k.IdProduto)?.IdPreSaidaItem ?? 0,
                         produto.IdProduto,
                         produto.CodProduto,
                         DescricaoProduto = produto.Descricao,
@@ -436,6 +484,38 @@ namespace WmsServer
                 p.Pallets.First(x => x.Identificador == identificador).Situacao = "EM CONFERÊNCIA";
                 e.Log($"pré-saída {p.SaidaCodigo}: contagens divergentes do pallet {identificador} excluídas");
                 return Resposta(true);
+            });
+
+            // The pre-entry the picked stock of an item came in with (by its stock row's NF).
+            app.Get(e, "PreEntradaGalrivan/ObterIdEntradaVinculadaItemSaida", c =>
+            {
+                var item = e.PreSaidas.SelectMany(p => p.Itens).FirstOrDefault(i => i.IdPreSaidaItem == c.I("idPreSaidaItem"));
+                var nf = item == null ? null : e.Saldos.FirstOrDefault(s => s.CodEndereco == item.CodEndereco && s.IdProduto == item.IdProduto)?.NfEntrada;
+                return (e.PreEntradas.FirstOrDefault(p => nf != null && p.Nf == nf)?.EntradaCodigo ?? 0).ToString();
+            });
+
+            app.Get(e, "SuprimentoPicking/GeraRessuprimentoPickingAutomatico", c =>
+            {
+                var destino = e.Endereco(c.L("codGalpaoItemPicking"));
+                var quantidade = c.D("quantidade");
+                var lote = c.Q("loteFiltro");
+                var origem = e.Saldos.FirstOrDefault(s => s.IdProduto == c.I("codProduto") && s.Quantidade >= quantidade && s.CodEndereco != destino?.Codigo
+                    && !(e.Endereco(s.CodEndereco)?.Picking ?? true) && (lote == "" || LoteNormal(s.Lote) == LoteNormal(lote)));
+                if (destino == null || origem == null)
+                    return Resposta(false, "Não há saldo disponível para gerar o ressuprimento.");
+                var tarefa = new Suprimento { Codigo = e.NovoCodigo(), CodCliente = c.I("codCliente"), IdProduto = origem.IdProduto, Lote = origem.Lote, DataValidade = origem.Validade, Quantidade = quantidade, CodEnderecoOrigem = origem.CodEndereco, CodEnderecoDestino = destino.Codigo };
+                e.Suprimentos.Add(tarefa);
+                e.Log($"ressuprimento {tarefa.Codigo} gerado do endereço {tarefa.CodEnderecoOrigem} para {tarefa.CodEnderecoDestino}");
+                return Resposta(true, $"Ressuprimento {tarefa.Codigo:D6} gerado com sucesso.", tarefa.Codigo);
+            });
+
+            app.Get(e, "Enderecamento/ResolverReatribuirSaldoInexistente", c =>
+            {
+                var saldo = e.SaldosEm(c.L("codEnderecamento"), c.I("idProduto")).FirstOrDefault(s => LoteNormal(s.Lote) == LoteNormal(c.Q("lote")));
+                if (saldo == null)
+                    return Resposta(false, "Não há saldo deste produto e lote no endereço.");
+                e.Movimentar(saldo.CodEndereco, saldo.IdProduto, saldo.Lote, saldo.Validade, -saldo.Quantidade);
+                return Resposta(true, "Saldo inexistente zerado no endereço.");
             });
 
             // ---- Saída real and labels
