@@ -66,6 +66,20 @@ namespace FenreNix.Tests
                 s.Digitar("[EAN, GS1]", "7890000000215");
                 s.Tocar("Button: Adicionar");
                 Assert.Contains("Informe a quantidade do produto", s.Tela);
+                s.Rodar("answer Ok");
+                s.Digitar("[EAN, GS1]", "7890000000222");
+                s.Digitar("[Qtde.]", "3");
+                s.Tocar("Button: Adicionar");
+                Assert.Contains("LOTE", s.Tela);
+                s.Rodar("answer Ok");
+
+                s.Tocar("Button: Finalizar");
+                s.Rodar("answer Sim", "answer Sim");
+                s.Rodar("answer Ok");
+                Assert.Contains("[ListaEnderecoInventarioPage]", s.Tela);
+                s.Digitar("Entry [", "106");
+                s.Rodar("enter 1");
+                Assert.Contains("Endereço indisponível nesse inventário", s.Tela);
             }
         }
     }
