@@ -43,7 +43,7 @@ namespace FenreNix.Tests
         {
             using var s = ComCliente();
             s.Rodar("menu 4", "answer Sim");
-            Assert.Contains("ListView (3 rows", s.Tela);
+            Assert.Contains("Produto: P13 - PORCA", s.Tela);
             s.Digitar("[Código ou Descrição]", "arru");
             Assert.Contains("ListView (1 rows", s.Tela);
             s.Rodar("item 2 1", "answer Sim");
