@@ -44,7 +44,7 @@ namespace FenreNix.Tests
             using var s = ComCliente();
             s.Rodar("menu 4", "answer Sim");
             Assert.Contains("Produto: P13 - PORCA", s.Tela);
-            s.Digitar("[Código ou Descrição]", "arru");
+            s.Digitar("[Código ou Descrição]", "p12");
             Assert.Contains("ListView (1 rows", s.Tela);
             s.Rodar("item 2 1", "answer Sim");
             Assert.Contains("Este produto não possui código de barras cadastrado", s.Tela);
