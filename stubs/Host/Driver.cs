@@ -30,7 +30,6 @@ namespace FenreNix.Host
             public int Depth;
             public string Text;
             public object Target;
-            public int Row;
         }
 
         /// <summary>A dialog the app is waiting on: an alert, an action sheet or a prompt.</summary>
@@ -56,12 +55,6 @@ namespace FenreNix.Host
         VisualElement _focused;
         List<Line> _lines = new List<Line>();
         List<ToolbarItem> _toolbar = new List<ToolbarItem>();
-
-        /// <summary>What escaped the app's code on the UI thread (on a phone, a crash).</summary>
-        public List<Exception> Crashes { get; } = new List<Exception>();
-
-        /// <summary>Addresses the app opened in the browser.</summary>
-        public List<string> OpenedAddresses { get; } = new List<string>();
 
         public Config Config { get; }
 
@@ -121,7 +114,6 @@ namespace FenreNix.Host
         {
             lock (_notices)
             {
-                OpenedAddresses.Add(address);
                 _notices.Add("Browser opened: " + address);
             }
         }
@@ -130,7 +122,6 @@ namespace FenreNix.Host
         {
             lock (_notices)
             {
-                Crashes.Add(e);
                 _notices.Add("UNHANDLED EXCEPTION (the app would close): " + e.GetType().Name + ": " + e.Message);
             }
         }
@@ -146,13 +137,6 @@ namespace FenreNix.Host
         {
             lock (_dialogs)
                 return _dialogs.Count > 0 ? _dialogs[_dialogs.Count - 1] : null;
-        }
-
-        /// <summary>Texts of the dialogs still waiting for an answer, oldest first.</summary>
-        public List<string> PendingDialogs()
-        {
-            lock (_dialogs)
-                return _dialogs.Select(Describe).ToList();
         }
 
         // ---------------------------------------------------------------- the renderer's part
@@ -377,7 +361,7 @@ namespace FenreNix.Host
         {
             var lines = new List<Line>();
             if (page is ContentPage content && content.Content != null)
-                Walk(content.Content, 0, lines, 0);
+                Walk(content.Content, 0, lines);
             int number = 0;
             foreach (var line in lines)
                 if (line.Target != null)
@@ -409,11 +393,11 @@ namespace FenreNix.Host
             return label.Text;
         }
 
-        void Walk(Element element, int depth, List<Line> lines, int row)
+        void Walk(Element element, int depth, List<Line> lines)
         {
             if (element is VisualElement visual && !visual.IsVisible)
                 return;
-            void Add(string text, object target) => lines.Add(new Line { Depth = depth, Text = text, Target = target, Row = row });
+            void Add(string text, object target) => lines.Add(new Line { Depth = depth, Text = text, Target = target });
 
             switch (element)
             {
@@ -468,7 +452,7 @@ namespace FenreNix.Host
                     return;
                 case SwipeView swipe:
                     if (swipe.Content != null)
-                        Walk(swipe.Content, depth, lines, row);
+                        Walk(swipe.Content, depth, lines);
                     foreach (var items in new[] { swipe.LeftItems, swipe.RightItems, swipe.TopItems, swipe.BottomItems })
                         foreach (var item in items ?? Enumerable.Empty<ISwipeItem>())
                             if (item is SwipeItem swipeItem && swipeItem.IsVisible)
@@ -485,7 +469,7 @@ namespace FenreNix.Host
             if (element is Grid grid)
                 children = grid.Children.OrderBy(Grid.GetRow).ThenBy(Grid.GetColumn);
             foreach (var child in children.ToList())
-                Walk(child, depth, lines, row);
+                Walk(child, depth, lines);
         }
 
         static string Source(ImageSource source) => source is FileImageSource file ? file.File : source?.GetType().Name;
@@ -495,7 +479,7 @@ namespace FenreNix.Host
             var items = (list.ItemsSource ?? new object[0]).Cast<object>().ToList();
             lines.Add(new Line { Depth = depth, Text = "ListView (" + items.Count + " rows; item N K" + (list.IsPullToRefreshEnabled ? "; refresh N" : "") + ")", Target = list });
             if (list.Header is View header)
-                Walk(header, depth + 1, lines, 0);
+                Walk(header, depth + 1, lines);
             var templated = (ITemplatedItemsList<Cell>)list.TemplatedItems;
             for (int i = 0; i < items.Count; i++)
             {
@@ -504,18 +488,18 @@ namespace FenreNix.Host
                 switch (cell)
                 {
                     case TextCell textCell:
-                        lines.Add(new Line { Depth = depth + 2, Text = textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " / " + textCell.Detail), Row = i + 1 });
+                        lines.Add(new Line { Depth = depth + 2, Text = textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " / " + textCell.Detail) });
                         break;
                     case ViewCell viewCell when viewCell.View != null:
                         Watch(viewCell.View);
-                        Walk(viewCell.View, depth + 2, lines, i + 1);
+                        Walk(viewCell.View, depth + 2, lines);
                         break;
                 }
                 foreach (var action in cell.ContextActions)
-                    lines.Add(new Line { Depth = depth + 2, Text = "Action: " + action.Text, Target = action, Row = i + 1 });
+                    lines.Add(new Line { Depth = depth + 2, Text = "Action: " + action.Text, Target = action });
             }
             if (list.Footer is View footer)
-                Walk(footer, depth + 1, lines, 0);
+                Walk(footer, depth + 1, lines);
         }
 
         void WalkCollection(CollectionView collection, int depth, List<Line> lines)
@@ -525,7 +509,7 @@ namespace FenreNix.Host
             if (items.Count == 0 && collection.EmptyView != null)
             {
                 if (collection.EmptyView is View empty)
-                    Walk(empty, depth + 1, lines, 0);
+                    Walk(empty, depth + 1, lines);
                 else
                     lines.Add(new Line { Depth = depth + 1, Text = collection.EmptyView.ToString() });
             }
@@ -548,7 +532,7 @@ namespace FenreNix.Host
                     Watch(view);
                 }
                 lines.Add(new Line { Depth = depth + 1, Text = "row " + (i + 1) + (ReferenceEquals(collection.SelectedItem, items[i]) ? " (selected)" : "") + ":" });
-                Walk(view, depth + 2, lines, i + 1);
+                Walk(view, depth + 2, lines);
             }
         }
 

@@ -27,8 +27,6 @@ namespace SignaturePad.Forms
         /// <summary>The host's touch screen: one stroke through the given points.</summary>
         public void AddStroke(IEnumerable<Point> points) => _strokes.Add(points.ToArray());
 
-        public void Clear() => _strokes.Clear();
-
         public Task<Stream> GetImageStreamAsync(SignatureImageFormat format, Color strokeColor, Color fillColor, bool shouldCrop = true, bool keepAspectRatio = true)
         {
             if (IsBlank)

@@ -25,11 +25,8 @@ namespace ZXing.Net.Mobile.Forms
         public ZXingScannerPage(ZXing.Mobile.MobileBarcodeScanningOptions options = null, View customOverlay = null)
         {
             Title = "Scanner";
-            Options = options ?? new ZXing.Mobile.MobileBarcodeScanningOptions();
             Content = customOverlay;
         }
-
-        public ZXing.Mobile.MobileBarcodeScanningOptions Options { get; }
 
         public bool IsScanning { get; set; }
 
