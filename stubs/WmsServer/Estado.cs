@@ -43,8 +43,17 @@ namespace WmsServer
         public IEnumerable<Saldo> SaldosEm(long codEndereco, int idProduto = 0)
             => Saldos.Where(s => s.CodEndereco == codEndereco && (idProduto == 0 || s.IdProduto == idProduto) && s.Quantidade > 0);
 
-        /// <summary>What pending orders hold of a stock row.</summary>
-        public decimal Reservado(Saldo s) => s.Reservado;
+        /// <summary>What pending orders hold of a stock row: what the pre-shipments still to pick have left to pick of
+        /// its product, lot and expiry at its address.</summary>
+        public decimal Reservado(Saldo s)
+        {
+            bool Da(long endereco, int idProduto, string lote, string validade)
+                => endereco == s.CodEndereco && idProduto == s.IdProduto && Rotas.LoteNormal(lote) == Rotas.LoteNormal(s.Lote) && validade == s.Validade;
+            return PreSaidas.Where(p => p.Status == "Aguardando Separação" || p.Status == "Em Separação").Sum(p =>
+                p.Itens.Where(i => Da(i.CodEndereco, i.IdProduto, i.Lote, i.Validade))
+                    .Sum(i => Math.Max(0, i.Quantidade - p.Separacoes.Where(k => k.CodEndereco == i.CodEndereco && k.IdProduto == i.IdProduto && Rotas.LoteNormal(k.Lote) == Rotas.LoteNormal(i.Lote) && k.Validade == i.Validade).Sum(k => k.Quantidade)))
+                + p.ItensPallet.Where(i => !i.Separado && Da(i.IdEnderecamento, i.IdProduto, i.Lote, i.DataValidade)).Sum(i => i.Qtd));
+        }
 
         /// <summary>Prints a label on the console (the device a printer would be), or says why it can't.</summary>
         public string Imprimir(ushort idImpressora, string tipo, string conteudo)
@@ -183,7 +192,6 @@ namespace WmsServer
         /// <summary>yyyy-MM-dd, or empty.</summary>
         public string Validade { get; set; } = "";
         public decimal Quantidade { get; set; }
-        public decimal Reservado { get; set; }
         public string NfEntrada { get; set; } = "";
         public long IdEntradaItem { get; set; }
     }

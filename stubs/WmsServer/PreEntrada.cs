@@ -3,7 +3,7 @@ namespace WmsServer
     public static partial class Rotas
     {
         /// <summary>A lot as the blind check compares it: upper-cased, without '-' and '/'.</summary>
-        static string LoteNormal(string lote) => (lote ?? "").ToUpperInvariant().Replace("-", "").Replace("/", "").Trim();
+        internal static string LoteNormal(string lote) => (lote ?? "").ToUpperInvariant().Replace("-", "").Replace("/", "").Trim();
 
         static object PreEntradaJson(Estado e, PreEntrada p) => new
         {

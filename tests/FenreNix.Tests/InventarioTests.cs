@@ -53,6 +53,47 @@ namespace FenreNix.Tests
         }
 
         [Fact]
+        public void CameraDeQuantidadePreencheAQtdeOuRecusaUmaLeituraQueNaoEhNumero()
+        {
+            using var s = Contagem();
+            s.Digitar("[EAN, GS1]", "7890000000215");
+            s.Rodar("tap " + (s.Num("[Qtde.]") + 1), "scan 6");
+            Assert.Contains("Entry [Qtde.]: 6", s.Tela);
+            s.Tocar("Button: Adicionar");
+            Assert.Contains("Produto adicionado ao inventário com sucesso", s.Tela);
+            s.Rodar("answer Ok", "tap " + (s.Num("[Qtde.]") + 1), "scan 6x");
+            Assert.Contains("Alert: Leitura Inválida | Valor inválido para o campo Quantidade!", s.Tela);
+        }
+
+        [Fact]
+        public void RecontagemSalvaOProdutoListadoEForcaUmProdutoForaDaLista()
+        {
+            using var s = Enderecos();
+            s.Digitar("Entry [", "108");
+            s.Rodar("enter 1", "answer Sim");
+            Assert.Contains("Label: Produtos para Recontagem", s.Tela);
+            Assert.Contains("Label: Produto: B21 - CAIXA PAPELAO", s.Tela);
+            s.Digitar("[EAN, GS1]", "7890000000215");
+            s.Digitar("[Qtde.]", "4");
+            s.Rodar("item " + s.Num("ListView") + " 1", "answer Sim");
+            Assert.Contains("Alert: Sucesso | Produto adicionado ao inventário com sucesso", s.Tela);
+            Assert.Contains("ListView (0 rows", s.Tela);
+
+            s.Rodar("answer Ok");
+            s.Digitar("[EAN, GS1]", "7890000000222");
+            s.Digitar("[Qtde.]", "2");
+            s.Digitar("[Lote]", "LX");
+            s.Tocar("Button: Adicionar");
+            Assert.Contains("Esse produto não faz parte da contagem", s.Tela);
+            s.Rodar("answer Sim");
+            Assert.Contains("Alert: Produto | Contagem do produto adicionada com sucesso!", s.Tela);
+            s.Rodar("answer Ok");
+            s.Menu("Contados");
+            Assert.Contains("Quantidade: 4", s.Tela);
+            Assert.Contains("Lote: LX", s.Tela);
+        }
+
+        [Fact]
         public void SemInventarioAbertoOuEnderecoForaDoInventarioOuSemQuantidadeSaoRecusados()
         {
             using (var s = Enderecos())

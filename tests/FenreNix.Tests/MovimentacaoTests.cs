@@ -40,7 +40,7 @@ namespace FenreNix.Tests
 
             s.Digitar("[Código de Barras Endereço Origem]", "100100");
             s.Tocar("Button: OK");
-            Assert.Contains("Saldo: 5  Reservado: 3  Qtde. Mov.: 2", s.Tela);
+            Assert.Contains("Saldo: 5  Reservado: 0  Qtde. Mov.: 5", s.Tela);
             s.Rodar("back");
             s.Digitar("[Código de Barras Endereço Origem]", "100101");
             s.Tocar("Button: OK");
@@ -50,7 +50,7 @@ namespace FenreNix.Tests
         [Fact]
         public void QuantidadeAcimaDoDisponivelEDestinoBloqueadoSaoRecusados()
         {
-            using (var s = Produto("8"))
+            using (var s = Produto("11"))
                 Assert.Contains("A quantidade deve ser menor ou igual a quantidade disponível para movimentação.", s.Tela);
             using (var s = Produto("2"))
             {
@@ -78,6 +78,36 @@ namespace FenreNix.Tests
             s.Rodar("enter 1");
             Assert.Contains("Produto: P13 - PORCA", s.Tela);
             Assert.Contains("Saldo: 8", s.Tela);
+        }
+
+        [Fact]
+        public void OQueAPreSaidaAindaTemASepararBloqueiaMovPosicaoESaiComASeparacao()
+        {
+            using var s = Origem();
+            s.Digitar("[Código de Barras Endereço Origem]", "111");
+            s.Tocar("Button: OK");
+            Assert.Contains("Saldo: 30  Reservado: 5  Qtde. Mov.: 25", s.Tela);
+            s.Menu("Mov. Posição");
+            s.Digitar("[Código de Barras Endereço Destino]", "100101");
+            s.Tocar("Button: Movimentar");
+            s.Rodar("answer Sim");
+            Assert.Contains("Há saldo reservado para pré-saída no endereço de origem.", s.Tela);
+
+            s.Rodar("answer Ok");
+            s.Menu("Menu");
+            s.Tocar("Button: Separação - Saída");
+            s.Digitar("[Código Barras]", "123");
+            s.Tocar("Button: OK");
+            SeparacaoTests.Separar(s, "111", "7891234567895", "2", "L1", "31122026");
+            s.Iniciar();
+            s.Tocar("Button: Login");
+            s.Digitar("[Login]", "ana");
+            s.Digitar("[Senha]", "123");
+            s.Tocar("Button: Entrar");
+            s.Menu("Identificação Posição Pallet");
+            s.Digitar("[Código Endereço]", "111");
+            s.Rodar("enter 1");
+            Assert.Contains("Saldo: 28  Reservado: 3", s.Tela);
         }
 
         [Fact]

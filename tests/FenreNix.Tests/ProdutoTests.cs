@@ -22,7 +22,7 @@ namespace FenreNix.Tests
             Assert.Contains("Label: P11 - PARAFUSO 10MM", s.Tela);
             s.Rodar("enter 1");
             Assert.Contains("End.: G1>R1>F1>B1>N1", s.Tela);
-            Assert.Contains("Saldo: 10  Reservado: 3  Qtd. Mov.: 7", s.Tela);
+            Assert.Contains("Saldo: 10  Reservado: 0  Qtd. Mov.: 10", s.Tela);
             Assert.Contains("Lote: L001    Validade: 31/12/2026", s.Tela);
 
             s.Tocar("Label: Código: P11");
@@ -64,7 +64,7 @@ namespace FenreNix.Tests
             s.Digitar("[Código Endereço]", "100");
             s.Rodar("enter 1");
             Assert.Contains("Produto: P11 - PARAFUSO 10MM", s.Tela);
-            Assert.Contains("Saldo: 10  Reservado: 3  NF Ent.: 12345", s.Tela);
+            Assert.Contains("Saldo: 10  Reservado: 0  NF Ent.: 12345", s.Tela);
             Assert.Contains("Cliente: Mariana Ltda", s.Tela);
             s.Digitar("[Código Endereço]", "9999");
             s.Rodar("enter 1");

@@ -14,7 +14,7 @@ namespace FenreNix.Tests
             return s;
         }
 
-        static void Separar(Sessao s, string endereco, string ean, string quantidade, string lote = null, string validade = null)
+        internal static void Separar(Sessao s, string endereco, string ean, string quantidade, string lote = null, string validade = null)
         {
             s.Digitar("[Cód. Barras End.]", endereco);
             s.Digitar("[EAN, GS1]", ean);

@@ -279,10 +279,9 @@ namespace AppWms.Paginas.Inventario
 
                         if (_lista.Count > 0)
                         {
-                            // For a newly started position the count number comes from the first
-                            // entry of the list, not from the selected one; it stays 1 only if the
-                            // list is empty, which the guard above already rules out.
-                            cont = _lista[0].Contagem;
+                            // A newly started position keeps its own count number; it stays 1 only
+                            // if the list is empty, which the guard above already rules out.
+                            cont = _lista.First(x => x.IdPosicao == idPosicaoGalrivan).Contagem;
                         }
 
                         // May be null if the position is not in _lista, for example when it was

@@ -178,11 +178,11 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
         {
             base.ConfigurarMessagingCenter();
 
-            MessagingCenter.Subscribe<ZXingScannerPage, string>(this, "ScanQuantidade", (sender, resultadoScan) =>
+            MessagingCenter.Subscribe<ZXingScannerPage, string>(this, "ScanQuantidade", async (sender, resultadoScan) =>
             {
                 try
                 {
-                    System.Threading.Tasks.Task.Run(async () =>
+                    await System.Threading.Tasks.Task.Run(async () =>
                     {
                         // Validar se a quantidade está preenchida com valor válido
                         double valorQtd;
@@ -205,7 +205,7 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
                             await System.Threading.Tasks.Task.Delay(700);
                             TxtQuantidade.Unfocus();
                         });
-                    }).Wait();
+                    });
                 }
                 catch (Exception ex)
                 {
