@@ -51,8 +51,7 @@ namespace WmsServer
                 => endereco == s.CodEndereco && idProduto == s.IdProduto && Rotas.LoteNormal(lote) == Rotas.LoteNormal(s.Lote) && validade == s.Validade;
             return PreSaidas.Where(p => p.Status == "Aguardando Separação" || p.Status == "Em Separação").Sum(p =>
                 p.Itens.Where(i => Da(i.CodEndereco, i.IdProduto, i.Lote, i.Validade))
-                    .Sum(i => Math.Max(0, i.Quantidade - p.Separacoes.Where(k => k.CodEndereco == i.CodEndereco && k.IdProduto == i.IdProduto && Rotas.LoteNormal(k.Lote) == Rotas.LoteNormal(i.Lote) && k.Validade == i.Validade).Sum(k => k.Quantidade)))
-                + p.ItensPallet.Where(i => !i.Separado && Da(i.IdEnderecamento, i.IdProduto, i.Lote, i.DataValidade)).Sum(i => i.Qtd));
+                    .Sum(i => Math.Max(0, i.Quantidade - p.Separacoes.Where(k => Da(k.CodEndereco, k.IdProduto, k.Lote, k.Validade)).Sum(k => k.Quantidade))));
         }
 
         /// <summary>Prints a label on the console (the device a printer would be), or says why it can't.</summary>
