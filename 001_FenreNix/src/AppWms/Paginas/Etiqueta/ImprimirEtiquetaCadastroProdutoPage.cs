@@ -83,9 +83,9 @@ namespace AppWms.Paginas.Etiqueta
                 }
                 catch (Exception err)
                 {
-                    // Exceptions are caught here and not shown, so the modal stays open and the
-                    // user sees nothing.
+                    // Exceptions are caught here and shown to the user, and the modal stays open.
                     var error = err.Message;
+                    Util.ExibeMensagem("Erro", error);
                 }
             };
 
