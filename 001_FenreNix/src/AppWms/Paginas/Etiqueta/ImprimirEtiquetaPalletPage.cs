@@ -115,8 +115,9 @@ namespace AppWms.Paginas.Etiqueta
                 }
                 catch (Exception err)
                 {
-                    // Exceptions are swallowed without a message and the modal stays open.
+                    // Exceptions are shown to the user and the modal stays open.
                     var error = err.Message;
+                    Util.ExibeMensagem("Erro", error);
                 }
             };
 
