@@ -144,9 +144,10 @@ namespace AppWms.Paginas.Etiqueta
                 }
                 catch (Exception exepetion)
                 {
-                    // Exceptions are caught here and go no further, so a failure leaves the page
-                    // open without a message.
+                    // Exceptions are caught here and shown to the user; the page stays open so
+                    // the job can be retried.
                     string erro = exepetion.Message;
+                    Util.ExibeMensagem("Erro", erro);
                 }
             };
 
