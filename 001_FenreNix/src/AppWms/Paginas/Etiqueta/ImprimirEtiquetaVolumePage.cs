@@ -76,8 +76,9 @@ namespace AppWms.Paginas.Etiqueta
 				}
 				catch (Exception exepetion)
 				{
-					// Exceptions are caught here and go no further, so the user sees nothing.
+					// Exceptions are caught here and their message is shown to the user.
 					string erro = exepetion.Message;
+					Util.ExibeMensagem("Erro", erro);
 				}
 
 			};
