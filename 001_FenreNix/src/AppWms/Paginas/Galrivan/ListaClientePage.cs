@@ -22,12 +22,23 @@ namespace AppWms.Paginas.Galrivan
 
             Title = "Lista de Clientes";
 
-            // The constructor blocks until the web service returns the list, so the page is only
-            // built once the data is loaded, and a failed call is rethrown from Wait.
-            var taskC = new Task(() => lista = ClienteWs.Lista().Result);
-            taskC.Start();
-            taskC.Wait();
+            // The web service is called in the background; the page is built at once and the list
+            // is filled when the data arrives. A failed call leaves the list empty.
             _lista = new ObservableCollection<Cliente>(lista);
+            var taskC = new Task(() => lista = ClienteWs.Lista().Result);
+            taskC.ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.RanToCompletion)
+                {
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        foreach (var c in lista)
+                            _lista.Add(c);
+                        _listView.ItemsSource = Listar();
+                    });
+                }
+            });
+            taskC.Start();
 
             var OpcoesLeituraToolbarItem = new ToolbarItem
             {
