@@ -69,6 +69,10 @@ namespace FenreNix.Tests
             s.Digitar("[Código Endereço]", "9999");
             s.Rodar("enter 1");
             Assert.Contains("Não há produtos armazenados nessa posição no código 9999", s.Tela);
+            s.Rodar("answer OK");
+            s.Digitar("[Código Endereço]", "7891234567895");
+            s.Rodar("enter 1");
+            Assert.Contains("Alert: Erro |", s.Tela);
         }
 
         /// <summary>The label parsers, through the counting view of the countback page.</summary>

@@ -230,12 +230,18 @@ namespace AppWms.Paginas
             // nothing.
             List<Produto> listaProduto = new List<Produto>();
 
-            // Runs the web service call on a worker task and blocks on Wait, so the UI thread
-            // stalls until the position's products arrive. int.Parse throws on non-numeric or
-            // out-of-range input, so codes must be plain integers.
-            var task = new Task(() => listaProduto = EnderecamentoWs.ListaProdutoPorEnderecamentoGalrivan(int.Parse(codigoEndereco)).Result);
-            task.Start();
-            task.Wait();
+            // Runs the web service call on a worker task and awaits it, so the UI thread stays
+            // responsive until the position's products arrive. int.Parse throws on non-numeric or
+            // out-of-range input, so codes must be plain integers; any failure is shown as an alert.
+            try
+            {
+                listaProduto = await Task.Run(() => EnderecamentoWs.ListaProdutoPorEnderecamentoGalrivan(int.Parse(codigoEndereco)));
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Erro", ex.Message, "OK");
+                return;
+            }
 
             // A new collection replaces the previous result each time instead of adding to it.
             _lista = new ObservableCollection<Produto>(listaProduto);
