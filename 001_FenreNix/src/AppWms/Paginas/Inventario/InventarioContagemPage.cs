@@ -743,7 +743,7 @@ namespace AppWms.Paginas.Inventario
                 else if (contagem == 3)
                 {
                     segundaContagem = 0.00004;
-                    terceiraRegistros = 0;
+                    terceiraRegistros = 1;
 
                     terceiraContagem = quantidade;
                 }
