@@ -83,11 +83,12 @@ namespace AppWms.Paginas.Inventario
             {
 
                 InventarioGalrivan inventarioAberto = (InventarioGalrivan)e.Item;
-                // A count must have exactly one client. Zero or several throws from the handler
-                // before App.ClienteOperacao is changed.
+                // A count must have exactly one client. Zero or several warns the operator and
+                // leaves the handler before App.ClienteOperacao is changed.
                 if (inventarioAberto.ListaCliente.Count != 1)
                 {
-                    throw new Exception("O inventário só deve possuir 1 cliente");
+                    await DisplayAlert("Atenção", "O inventário só deve possuir 1 cliente", "OK");
+                    return;
                 }
                 App.ClienteOperacao = new Cliente();
                 // The client id is turned into text and parsed back, so it must print as a valid
