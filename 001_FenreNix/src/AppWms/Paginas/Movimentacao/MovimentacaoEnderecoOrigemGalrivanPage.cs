@@ -167,9 +167,9 @@ namespace AppWms.Paginas.Movimentacao
 			});
 
 			tTEnd.Start();
-			// This blocks the UI thread until the web service answers, so the screen does not
-			// respond during the lookup.
-			tTEnd.Wait();
+			// The lookup runs off the UI thread and is awaited, so the screen keeps
+			// responding until the web service answers.
+			await tTEnd;
 
 			// A code of zero or less means no location matched the barcode.
 			if (endereco.Codigo > 0)
