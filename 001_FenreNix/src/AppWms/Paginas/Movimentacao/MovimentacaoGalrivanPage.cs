@@ -291,8 +291,8 @@ namespace AppWms.Paginas.Movimentacao
                     return;
                 }
 
-                // Batch-controlled products must carry a batch; for other products the batch typed
-                // is still used in the match but ignored on the list side.
+                // Batch-controlled products must carry a batch; for other products the batch is
+                // ignored on both sides of the match.
                 if (detalheProduto.ProdutoControladoPorLote && string.IsNullOrEmpty(this._txtLote.Text))
                 {
                     ExibeMensagem("Consistência", "É obrigatório informar o lote para produtos controlados por lote");
@@ -304,6 +304,10 @@ namespace AppWms.Paginas.Movimentacao
                 else if (detalheProduto.ProdutoControladoPorLote)
                 {
                     lote = _txtLote.Text.Trim();
+                }
+                else
+                {
+                    lote = "";
                 }
 
                 string validade = "";
@@ -429,14 +433,14 @@ namespace AppWms.Paginas.Movimentacao
 
                 List<ProdutoMovimentacao> listaProduto = new List<ProdutoMovimentacao>();
 
-                // The web call runs on a worker thread and the method blocks until it ends, so the
-                // caller waits for the list even though the method is async void.
+                // The web call runs on a worker thread and is awaited, so the UI thread stays free
+                // while the list loads.
                 var task = new Task(() =>
                 {
                     listaProduto = MovimentacaoWs.ListaProdutoPorEnderecamentoGalrivan(int.Parse(codigoEndereco)).Result;
                 });
                 task.Start();
-                task.Wait();
+                await task;
 
                 // The collection is replaced, not refilled, and the ListView is pointed at the new
                 // instance below; otherwise it would keep showing the old one.
