@@ -61,7 +61,10 @@ namespace AppWms.Paginas.PreEntrada
                 else if (_txtCodPreEntrada.Text.Trim().Length > 12)
                     return;
 
-                SelecionaPreEntradaAsync(int.Parse(_txtCodPreEntrada.Text));
+                int codPreEntrada;
+                if (!int.TryParse(_txtCodPreEntrada.Text, out codPreEntrada))
+                    return;
+                SelecionaPreEntradaAsync(codPreEntrada);
             };
 
             var btnLerCodBarras = new Button
@@ -142,7 +145,14 @@ namespace AppWms.Paginas.PreEntrada
                 else if (_txtCodPreEntrada.Text.Trim().Length > 12)
                     return;
 
-                SelecionaPreEntradaAsync(int.Parse(_txtCodPreEntrada.Text));
+                int codPreEntrada;
+                if (!int.TryParse(_txtCodPreEntrada.Text, out codPreEntrada))
+                {
+                    Util.ExibeMensagem("Consistência", "Informe o código de barras/ Cód. da Pré-Entrada");
+                    _txtCodPreEntrada.Focus();
+                    return;
+                }
+                SelecionaPreEntradaAsync(codPreEntrada);
             };
 
             var stEntrada = new StackLayout
