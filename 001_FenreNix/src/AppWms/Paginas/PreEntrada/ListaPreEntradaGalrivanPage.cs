@@ -80,7 +80,9 @@ namespace AppWms.Paginas.PreEntrada
 
                 // This call is not awaited, so any failure surfaces only inside
                 // SelecionaPreEntradaAsync, which handles its own errors.
-                SelecionaPreEntradaAsync(int.Parse(_txtCodPreEntrada.Text));
+                if (!int.TryParse(_txtCodPreEntrada.Text, out int codPreEntrada))
+                    return;
+                SelecionaPreEntradaAsync(codPreEntrada);
             };
 
 
