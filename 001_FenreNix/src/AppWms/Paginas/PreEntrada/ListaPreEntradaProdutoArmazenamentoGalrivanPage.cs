@@ -376,8 +376,8 @@ namespace AppWms.Paginas.PreEntrada
                                     if (endereco.CodCliente != _idClientePreEntrada)
                                     {
                                         // An address owned by another client with an empty sharing
-                                        // list is refused at once. Otherwise the owning client
-                                        // code is searched in the sharing list.
+                                        // list is refused at once. Otherwise the pre-receipt's
+                                        // client code is searched in the sharing list.
                                         if (endereco.ListaCodClienteCompartilhamento.Count == 0)
                                         {
                                             FenreNix.Util.ExibeMensagem("Restrição", "Este endereço pertence a outro cliente");
@@ -387,7 +387,7 @@ namespace AppWms.Paginas.PreEntrada
                                         var liberouCliente = false;
                                         for (var ics = 0; ics < endereco.ListaCodClienteCompartilhamento.Count; ics++)
                                         {
-                                            if (endereco.CodCliente == endereco.ListaCodClienteCompartilhamento[ics])
+                                            if (_idClientePreEntrada == endereco.ListaCodClienteCompartilhamento[ics])
                                             {
                                                 liberouCliente = true;
                                                 break;
