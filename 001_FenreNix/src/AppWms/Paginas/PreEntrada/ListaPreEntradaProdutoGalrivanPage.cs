@@ -49,8 +49,15 @@ namespace AppWms.Paginas.PreEntrada
 
             var toolBarItem = new ToolbarItem { Text = "Voltar", Order = ToolbarItemOrder.Secondary };
             toolBarItem.Clicked += async (sender, e) => {
-                var preEntradas = await PreEntradaWs.ListaPreEntradaConferenciaCegaPendenteAsync();
-                await Navigation.PushAsync(new ListaPreEntradaGalrivanPage(preEntradas));
+                try
+                {
+                    var preEntradas = await PreEntradaWs.ListaPreEntradaConferenciaCegaPendenteAsync();
+                    await Navigation.PushAsync(new ListaPreEntradaGalrivanPage(preEntradas));
+                }
+                catch (Exception ex)
+                {
+                    Util.ExibeMensagem("Erro", ex.Message);
+                }
             };
             this.ToolbarItems.Add(toolBarItem);
 
@@ -345,6 +352,8 @@ namespace AppWms.Paginas.PreEntrada
 
             btnFinalizar.Clicked += new EventHandler(async (sender, e) =>
             {
+              try
+              {
                 var usuario = await PreEntradaWs.VerificaUsuarioPrincipalConferencia(_codPreEntrada);
 
                 // Only the main checker given by the server may close the blind count; everyone
@@ -371,6 +380,11 @@ namespace AppWms.Paginas.PreEntrada
                 {
                     Util.ExibeMensagem("Consistência", "Somente o Conferente principal poderá realizar a finalização da conferência");
                 }
+              }
+              catch (Exception ex)
+              {
+                  Util.ExibeMensagem("Erro", ex.Message);
+              }
             });
 
             var stckAcaoes = new StackLayout
