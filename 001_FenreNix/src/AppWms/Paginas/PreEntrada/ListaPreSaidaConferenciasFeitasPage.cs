@@ -174,9 +174,11 @@ namespace AppWms.Paginas.PreEntrada
                         ConferenciaProdutoPreSaida conferencia = (ConferenciaProdutoPreSaida)frame.BindingContext;
 
                         // Exceptions inside this async lambda run after the handler has returned,
-                        // so the catch below never sees web-service failures.
+                        // so they are caught inside the lambda itself.
                         MainThread.BeginInvokeOnMainThread(async () =>
                         {
+                            try
+                            {
                             //dados do cliente
                             Cliente detCliente = await ClienteWs.Detalhe(_idCliente);
 
@@ -201,6 +203,11 @@ namespace AppWms.Paginas.PreEntrada
                                 detEntrada.Nf, conferencia.Lote, validade, detEntrada.DataEntrada,
                                 tipoEtiqueta, conferencia.Fornecedor, conferencia.Embalagem);
                             await Util.AdicionarPaginaNavegacao(page, true);
+                            }
+                            catch (Exception ex)
+                            {
+                                Util.ExibeMensagem("Erro", "Falha ao imprimir etiqueta: " + ex.Message);
+                            }
                         });
                     }
                 }
@@ -228,6 +235,8 @@ namespace AppWms.Paginas.PreEntrada
 
                         MainThread.BeginInvokeOnMainThread(async () =>
                         {
+                            try
+                            {
                             // Cancel leaves everything untouched and shows nothing.
                             if (!await Util.ObterDecisaoUsuario("Confirmação",
                                 "Tem certeza que deseja excluir esta conferência?", "Sim", "Cancelar"))
@@ -238,6 +247,11 @@ namespace AppWms.Paginas.PreEntrada
                             // Goes back one page after deleting so this list, which is not
                             // refreshed, is not left showing the removed check.
                             await Util.VoltarPaginasNavegacao(1);
+                            }
+                            catch (Exception ex)
+                            {
+                                Util.ExibeMensagem("Erro", "Falha ao excluir conferência: " + ex.Message);
+                            }
                         });
                     }
                 }
