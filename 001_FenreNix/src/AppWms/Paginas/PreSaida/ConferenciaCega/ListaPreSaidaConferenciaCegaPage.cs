@@ -294,6 +294,9 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
             catch (Exception ex)
             {
                 string erro = ex.Message;
+                await DisplayAlert("Erro", erro, "Ok");
+                _txtCodPreSaida.Text = "";
+                _txtCodPreSaida.Focus();
             }
         }
 
