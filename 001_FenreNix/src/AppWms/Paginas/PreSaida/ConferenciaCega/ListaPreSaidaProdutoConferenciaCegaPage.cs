@@ -402,6 +402,8 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
 
             _listView.ItemTapped += async (sender, e) =>
             {
+                try
+                {
                 PreSaidaProdutoGalrivan dto = (PreSaidaProdutoGalrivan)e.Item;
                 // A product without an EAN cannot have its label printed. After generating a code,
                 // the list is reloaded so the next tap sees the new EAN and opens label printing.
@@ -425,7 +427,11 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
                     }
                 }
                 await Util.AdicionarPaginaNavegacao(new ListarEtiquetaPorProduto(dto.IdProduto, ""), true);
-
+                }
+                catch (Exception ex)
+                {
+                    Util.ExibeMensagem("Erro", ex.Message);
+                }
 
             };
 
@@ -672,10 +678,17 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
                 // label-printing page closes.
                 sprintEtq.Disappearing += async (sender2, e2) =>
                 {
+                    try
+                    {
                     if (await DisplayAlert("Expedição", "Deseja incluir esse pedido em uma expedição?", "Sim", "Não"))
                     {
                         var lstExpdPend = await ExpedicaoWs.ListaPendente();
                         await Navigation.PushAsync(new ListaExpedicaoViaSeparacaoConferenciaPage(lstExpdPend, _preSaida, false));
+                    }
+                    }
+                    catch (Exception ex2)
+                    {
+                        Util.ExibirExcecao(ex2);
                     }
                 };
                 await Navigation.PushModalAsync(sprintEtq);
