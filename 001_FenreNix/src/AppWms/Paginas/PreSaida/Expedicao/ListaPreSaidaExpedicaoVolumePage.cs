@@ -48,13 +48,21 @@ namespace AppWms.Paginas.PreSaida.Expedicao
                 Order = ToolbarItemOrder.Secondary
             };
 
-            // Goes back by pushing a freshly loaded order list rather than popping, so that list
-            // shows current pending orders.
+            // Goes back to a freshly loaded order list, which takes the place of the previous one,
+            // so that list shows current pending orders.
             btnVoltar.Clicked += async (sender, e) =>
             {
                 var listaPreSaida = await PreSaidaExpedicaoWs.ListaPreSaidaPendenteExpedicaoAsync();
 
-                await Navigation.PushAsync(new ListaPreSaidaExpedicaoPage(listaPreSaida));
+                var pilha = Navigation.NavigationStack;
+                var anterior = pilha.Count > 1 ? pilha[pilha.Count - 2] : null;
+
+                Navigation.InsertPageBefore(new ListaPreSaidaExpedicaoPage(listaPreSaida), this);
+
+                if (anterior is ListaPreSaidaExpedicaoPage)
+                    Navigation.RemovePage(anterior);
+
+                await Navigation.PopAsync();
             };
 
             ToolbarItems.Add(btnVoltar);
