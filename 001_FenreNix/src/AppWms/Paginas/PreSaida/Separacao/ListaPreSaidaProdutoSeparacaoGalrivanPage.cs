@@ -57,10 +57,10 @@ namespace AppWms.Paginas.PreSaida.Separacao
                 {
                     ListarProdutos();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
 
-                    throw;
+                    Util.ExibeMensagem("Erro", ex.Message);
                 }
             };
 
@@ -372,7 +372,7 @@ namespace AppWms.Paginas.PreSaida.Separacao
                                                     // codes, so "contains" accepts any of them. A
                                                     // reference that contains the typed code, in any
                                                     // case, is also accepted.
-                                                    if (_lista[i].Ean.Contains(ean) || _lista[i].Referencia.ToLower().Contains(ean.ToLower()))
+                                                    if ((_lista[i].Ean != null && _lista[i].Ean.Contains(ean)) || _lista[i].Referencia.ToLower().Contains(ean.ToLower()))
                                                     {
                                                         prodSep = _lista[i];
                                                         encontrou = true;
@@ -1257,7 +1257,7 @@ namespace AppWms.Paginas.PreSaida.Separacao
                 if (produto.ProdutoControladoPorValidade)
                 {
                     //verifica se a data é válida
-                    if (!DateTime.TryParse(validade.ToString("dd/MM/yyyy"), System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), System.Globalization.DateTimeStyles.None, out validade))
+                    if (validade == default(DateTime) || !DateTime.TryParse(validade.ToString("dd/MM/yyyy"), System.Globalization.CultureInfo.GetCultureInfo("pt-BR"), System.Globalization.DateTimeStyles.None, out validade))
                     {
                         Util.ExibeMensagem("Resolução de Saldo", "Produto controlado por Validade! Validade não foi identificada como válida!");
                         _txtValidade.Focus();
