@@ -115,8 +115,8 @@ namespace AppWms.Paginas.PreSaida.Separacao
                 })
             };
 
-            // The first load happens in the constructor. The list is populated before the page
-            // appears.
+            // The first load starts in the constructor. The list is populated when the service
+            // responds.
             Filtrar(preSaida.SaidaCodigo);
 
             _listView.ItemTapped += async (sender, e) =>
@@ -169,13 +169,13 @@ namespace AppWms.Paginas.PreSaida.Separacao
             return true;
         }
 
-        private void Filtrar(int codPreSaida)
+        private async void Filtrar(int codPreSaida)
         {
             try
             {
                 var listaProduto = new List<PreSaidaProdutoGalrivan>();
 
-                // The service call runs on a separate task and Wait blocks until it finishes. This
+                // The service call runs on a separate task and is awaited without blocking. This
                 // guarantees listaProduto is filled before the collection is built below.
                 var task = new System.Threading.Tasks.Task(() =>
                 {
@@ -185,7 +185,7 @@ namespace AppWms.Paginas.PreSaida.Separacao
                 task.Start();
                 // Errors from the task or from .Result arrive here wrapped in an
                 // AggregateException. The catch below handles them.
-                task.Wait();
+                await task;
 
                 _lista = new ObservableCollection<PreSaidaProdutoGalrivan>(listaProduto);
 
