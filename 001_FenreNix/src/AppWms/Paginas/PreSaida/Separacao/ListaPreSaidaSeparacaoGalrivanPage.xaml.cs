@@ -382,6 +382,8 @@ namespace AppWms.Paginas.PreSaida.Separacao
                 // the list's ItemsSource.
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {
+                    try
+                    {
                     // Passing 0 as the user returns every pending order. Passing the logged-in
                     // user's code returns only the orders assigned to that user.
                     if (_rdoAtribuidos.IsChecked)
@@ -393,6 +395,11 @@ namespace AppWms.Paginas.PreSaida.Separacao
                     // _lista is replaced before the list view is rebound, so later code lookups
                     // search the same orders that are on screen.
                     _listView.ItemsSource = _lista;
+                    }
+                    catch (Exception exLista)
+                    {
+                        Util.ExibirExcecao(exLista);
+                    }
                 });
             }
             catch (Exception ex)
