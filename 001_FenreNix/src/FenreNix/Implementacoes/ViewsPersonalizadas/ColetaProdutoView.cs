@@ -62,6 +62,10 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
                     return;
                 }
 
+                Enderecamento = null;
+                LblEnderecoBipado.Text = "";
+                LblEnderecoBipado.IsVisible = false;
+
                 // Text that is not numeric throws FormatException, which the catch shows as an
                 // error.
                 int idEnderecamento = Convert.ToInt32(TxtEndereco.Text);
@@ -78,10 +82,11 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
                     Enderecamento = await EnderecamentoWs.Detalhe(idEnderecamento);
                 }).Wait();
 
-                // Enderecamento keeps the loaded value even when it is not fit for use, so
-                // EnderecoIdentificado can still be true.
+                // Enderecamento is cleared when it is not fit for use, so
+                // EnderecoIdentificado stays false.
                 if (!Enderecamento.AptoUso(out string mensagem))
                 {
+                    Enderecamento = null;
                     TxtEndereco.Text = "";
                     Util.ExibeMensagem("Endereçamento", mensagem);
                     return;
