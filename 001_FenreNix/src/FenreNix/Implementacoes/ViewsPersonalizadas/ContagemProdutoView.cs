@@ -313,7 +313,7 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
                 // An empty, unparseable, zero or negative quantity leaves the total at 0 with its
                 // label hidden, so GetQuantidadeTotal then returns 0. Example:
                 // QuantidadeUnidadePrincipal 12 and 3 typed gives a total of 36.
-                if (double.TryParse(TxtQuantidade.Text, out qtdDigitada) && qtdDigitada > 0)
+                if (double.TryParse((TxtQuantidade.Text ?? "").Replace(".", NumberFormatInfo.CurrentInfo.NumberDecimalSeparator), out qtdDigitada) && qtdDigitada > 0)
                 {
                     LblQtdTotal.IsVisible = true;
                     QuantidadeTotal = Convert.ToDouble((Produto.QuantidadeUnidadePrincipal * qtdDigitada));
