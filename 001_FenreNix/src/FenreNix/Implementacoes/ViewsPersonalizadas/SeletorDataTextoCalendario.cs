@@ -260,6 +260,7 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
             if (newValue > relatedDatePicker.MaximumDate)
             {
                 Util.ExibeMensagem("Data inválida!", $"A data {currentEntry.Text} é maior que a data máxima permitida." + Environment.NewLine + Environment.NewLine + "Por favor digite novamente.");
+                currentEntry.Text = "";
                 currentEntry.Focus();
                 return;
             }
@@ -267,6 +268,7 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
             if (newValue < relatedDatePicker.MinimumDate)
             {
                 Util.ExibeMensagem("Data inválida!", $"A data {currentEntry.Text} é menor que a data mínima permitida." + Environment.NewLine + Environment.NewLine + "Por favor digite novamente.");
+                currentEntry.Text = "";
                 currentEntry.Focus();
                 return;
             }
