@@ -508,9 +508,17 @@ namespace FenreNix
                     });
 
                     task.Start();
-                    // The handler waits on the task here, so the count test below sees the filled
+                    // The handler awaits the task here, so the count test below sees the filled
                     // list.
-                    task.Wait();
+                    try
+                    {
+                        await task;
+                    }
+                    catch (Exception ex)
+                    {
+                        Util.ExibeMensagem("Erro", ex.GetBaseException().Message);
+                        return;
+                    }
 
                     if (listaInventario.Count == 0)
                     {
