@@ -278,6 +278,8 @@ namespace FenreNix.Paginas.ContagemCountback
 
                     swipeItem.Command = new Command(async () =>
                     {
+                        try
+                        {
                         bool sucesso = false;
                         var id = Convert.ToInt32(swipeItem.BindingContext);
                         var confirmarDelete = await DisplayAlert("Atenção!", "Tem certeza que deseja excluir essa contagem?", "Sim", "Não");
@@ -295,6 +297,11 @@ namespace FenreNix.Paginas.ContagemCountback
                         if (sucesso)
                         {
                             Util.ExibeMensagem("Sucesso", "A contagem foi excluída com sucesso!");
+                        }
+                        }
+                        catch (Exception ex)
+                        {
+                            Util.ExibeMensagem("Erro", ex.Message);
                         }
                     });
 
@@ -331,9 +338,16 @@ namespace FenreNix.Paginas.ContagemCountback
         {
             base.OnAppearing();
 
-            var listaContagens = await CountbackWs.BuscaCountbackContagens(_countback.Codigo);
-            _contagens = new ObservableCollection<CountbackContagem>(listaContagens);
-            _listView.ItemsSource = _contagens;
+            try
+            {
+                var listaContagens = await CountbackWs.BuscaCountbackContagens(_countback.Codigo);
+                _contagens = new ObservableCollection<CountbackContagem>(listaContagens);
+                _listView.ItemsSource = _contagens;
+            }
+            catch (Exception ex)
+            {
+                Util.ExibeMensagem("Erro", ex.Message);
+            }
             await Task.Delay(600);          
         }
 
