@@ -229,7 +229,7 @@ namespace FenreNix.Paginas.Derrubada
                 {
                     Util.ExibeMensagem("Produto controlado por lote", "Informe o lote do produto!");
                 }
-                else if (_controladoPorValidade && string.IsNullOrWhiteSpace(_txtValidade.Text))
+                else if (_controladoPorValidade && _txtValidade.IsVisible && string.IsNullOrWhiteSpace(_txtValidade.Text))
                 {
                     _txtValidade.Focus();
                 }
@@ -251,7 +251,7 @@ namespace FenreNix.Paginas.Derrubada
                     Util.ExibeMensagem("Produto controlado por validade", "Informe uma data de validade válida!");
                     _txtValidade.Focus();
                 }
-                else if (_controladoPorLote && string.IsNullOrWhiteSpace(_txtLote.Text))
+                else if (_controladoPorLote && _txtLote.IsVisible && string.IsNullOrWhiteSpace(_txtLote.Text))
                 {                    
                     _txtLote.Focus();
                 }
@@ -584,9 +584,8 @@ namespace FenreNix.Paginas.Derrubada
             int codProduto = 0;
 
 
-            if (letters.Length == 7)
+            if (letters.Length == 7 && int.TryParse(letters[6], out codProduto))
             {
-                codProduto = int.Parse(letters[6]);
                 _lote = letters[1];
                 _validade = letters[2];
 
@@ -658,6 +657,16 @@ namespace FenreNix.Paginas.Derrubada
 
                 msg += "Produto controlado por validade, informe a validade.";
                 _txtValidade.Focus();
+            }
+
+            // Validity read from the barcode is rewritten as dd/MM/yyyy here as well when only the
+            // lot still has to be typed.
+            if (!string.IsNullOrWhiteSpace(msg) && _controladoPorValidade && !_txtValidade.IsVisible)
+            {
+                DateTime dtCodigo;
+                DateTime.TryParseExact(_validade, "yyyy.MM.dd", CultureInfo.InvariantCulture,
+                               DateTimeStyles.None, out dtCodigo);
+                _validade = dtCodigo.ToString("dd/MM/yyyy");
             }
 
             if (!string.IsNullOrWhiteSpace(msg))
