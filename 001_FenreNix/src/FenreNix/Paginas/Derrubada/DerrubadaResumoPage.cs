@@ -127,6 +127,7 @@ namespace FenreNix.Paginas.Derrubada
                                         // splits it into five parts and opens the products for
                                         // that address. Scanning and typing therefore share one
                                         // path.
+                                        _txtEnderecamento.Text = "";
                                         _txtEnderecamento.Text = resultado.Galpao + "->" + resultado.Rua + "->" + resultado.Fileira + "->" + resultado.Bloco + "->" + resultado.Nivel;
 
                                     }
