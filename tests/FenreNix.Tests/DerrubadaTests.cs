@@ -11,6 +11,7 @@ namespace FenreNix.Tests
             s.Tocar("Button: Lista de Derrubadas");
             Assert.Contains("1001     Mariana Ltda - VAREJO", s.Tela);
             s.Digitar("[Chave de Acesso/Número Derrubada]", entrada);
+            s.Rodar("enter " + s.Num("[Chave de Acesso/Número Derrubada]"));
             return s;
         }
 

@@ -100,9 +100,10 @@ namespace FenreNix.Paginas.Derrubada
                                     // which also affects EAN-13 values padded with zeros.
                                     string resultado = result.Text.TrimStart(new Char[] { '0' });
 
-                                    // Setting Text raises TextChanged, which performs the lookup
-                                    // exactly as if the code had been typed.
+                                    // Setting Text and raising Completed performs the lookup
+                                    // exactly as if the code had been typed and confirmed.
                                     _txtEntry.Text = resultado;
+                                    _txtEntry.SendCompleted();
                                 });
                             };
                             try
@@ -155,13 +156,13 @@ namespace FenreNix.Paginas.Derrubada
             StackLayout scrollDerrubadaPendente = new StackLayout
             {
             };
-            _txtEntry.TextChanged += async (sender, e) =>
+            _txtEntry.Completed += async (sender, e) =>
             {
                 var chave = _txtEntry.Text;
                 ulong codDerrubada = 0;
-                // Text under five characters, or only blanks, is ignored so that each keystroke
-                // while typing does not start a lookup.
-                if ((_txtEntry.Text.Trim() != "") && (_txtEntry.Text.Length >= 5))
+                // The lookup runs only when the entry is completed, so each keystroke while
+                // typing does not start one; text under five characters, or only blanks, is ignored.
+                if (!string.IsNullOrWhiteSpace(chave) && (chave.Length >= 5))
                 {
                     // Forty-four characters is treated as an access key and resolved to an order
                     // number by the web service; any other length is taken as the order number
@@ -244,8 +245,7 @@ namespace FenreNix.Paginas.Derrubada
                     {
                         Util.ExibeMensagem("Derrubada não encontrada", "Derrubada não encontrada na lista de pendentes.");
                     }
-                    // Clearing the entry fires TextChanged again, but the empty text fails the
-                    // length check, so no second lookup runs.
+                    // Clearing the entry does not raise Completed, so no second lookup runs.
                     _txtEntry.Text = "";
 
                 }
