@@ -313,9 +313,9 @@ namespace FenreNix.Paginas.Embarque
 				
 				_listView.ItemsSource = lista;
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-				throw;
+				Util.ExibeMensagem("Erro", ex.Message);
 			}
 		}
 
