@@ -281,11 +281,11 @@ namespace FenreNix.Paginas.Expedicao
                 _lista = new ObservableCollection<AppWms.Classes.Galrivan.ExpedicaoVolume>(_expedicaoGalrivan.ListaExpedicaoVolume);
                 _listView.ItemsSource = _lista;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Rethrowing inside an async void method means an error here is not caught by the
-                // caller.
-                throw;
+                // An async void method cannot pass errors to the caller, so the error is shown
+                // here.
+                Util.ExibeMensagem("Erro", ex.Message);
             }
         }
 
