@@ -121,6 +121,7 @@ namespace FenreNix.Paginas.Expedicao
                 catch (Exception erro)
                 {
                     var tt = erro.Message;
+                    await DisplayAlert("Erro", tt, "OK");
                 }
             };
             this.Listar();
