@@ -19,6 +19,7 @@ namespace FenreNix.Paginas.ModuloFracionamento
         private Label Lbl_EnderecoEsperado;
         private Fracionamento _fracionamento;
         private List<FracionamentoProdutoMovimentacao> _listaAvancar;
+        private bool _concluindo;
 
         public DestinoMovimentacaoFracionamentoPage(Fracionamento fracionamento, List<FracionamentoProdutoMovimentacao> listaAvancar)
         {
@@ -99,6 +100,11 @@ namespace FenreNix.Paginas.ModuloFracionamento
         /// </summary>
         private async void Concluir()
         {
+            if (_concluindo)
+            {
+                return;
+            }
+            _concluindo = true;
             try
             {
                 if (string.IsNullOrWhiteSpace(Txt_Endereco.Text))
@@ -149,6 +155,10 @@ namespace FenreNix.Paginas.ModuloFracionamento
             catch (Exception ex)
             {
                 Util.ExibeMensagem(titulo: "Erro", mensagem: "Falha ao concluir! " + ex.Message);
+            }
+            finally
+            {
+                _concluindo = false;
             }
         }
     }
