@@ -375,11 +375,20 @@ namespace FenreNix.Paginas.ModuloPreCarga
 
         /// <summary>
         /// Runs as async void from the constructor, so the pickers are filled after the page is
-        /// already shown. An exception here is not caught by any handler on this page.
+        /// already shown. A failure to list the printers is shown as a message.
         /// </summary>
         private async void PreencherPickerImpressora()
         {
-            List<string> listaNomesImpressoraEtiqueta = await ImpressoraEtiquetaWs.ListarNomesImpressoraEtiqueta();
+            List<string> listaNomesImpressoraEtiqueta;
+            try
+            {
+                listaNomesImpressoraEtiqueta = await ImpressoraEtiquetaWs.ListarNomesImpressoraEtiqueta();
+            }
+            catch (Exception ex)
+            {
+                Util.ExibeMensagem("Erro", "Erro ao listar impressoras de etiqueta: " + ex.Message);
+                return;
+            }
 
             if (listaNomesImpressoraEtiqueta.Count > 0)
             {
