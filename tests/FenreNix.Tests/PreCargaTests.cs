@@ -13,6 +13,8 @@ namespace FenreNix.Tests
             s.Rodar("item " + s.Num("ListView") + " 1");
             s.Tocar("Label: Selecionar endereço");
             s.Digitar("[Escaneie um endereço]", "401");
+            s.Rodar("enter " + s.Num("[Escaneie um endereço]"));
+            Assert.DoesNotContain("UNHANDLED", s.Tela);
             return s;
         }
 

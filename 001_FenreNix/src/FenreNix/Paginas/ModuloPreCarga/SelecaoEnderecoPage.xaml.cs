@@ -528,6 +528,9 @@ namespace FenreNix.Paginas.ModuloPreCarga
         /// </summary>
         async void VerificarEndereco(object sender, EventArgs e)
         {
+            // The field already shows the description of the confirmed location, so it is kept.
+            if (_enderecamento != null && _txtEndereco.Text == _enderecamento.Descrever())
+                return;
             _enderecamento = null;
             // Convert.ToInt32 turns null into 0, and 0 is handled as "nothing scanned" below. Text
             // that is not a number throws here, and this async void handler does not catch it.
@@ -540,7 +543,17 @@ namespace FenreNix.Paginas.ModuloPreCarga
                 _txtEndereco.Focus();
                 return;
             }
-            var enderecamento = await EnderecamentoWs.Detalhe(codigo);
+            Enderecamento enderecamento;
+            try
+            {
+                enderecamento = await EnderecamentoWs.Detalhe(codigo);
+            }
+            catch (Exception ex)
+            {
+                Util.ExibeMensagem("Endereço", ex.Message);
+                _txtEndereco.Focus();
+                return;
+            }
             string mensagemErro;
             // Both rules must pass: the location must be fit for use and allowed for this order's
             // client. The short-circuit means mensagemErro comes from whichever check failed
