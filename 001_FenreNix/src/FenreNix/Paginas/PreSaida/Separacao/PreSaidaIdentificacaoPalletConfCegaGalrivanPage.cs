@@ -186,6 +186,8 @@ namespace FenreNix.Paginas.PreSaida.Separacao
             };
             _btnFinalizar.Clicked += new EventHandler(async (object sender, EventArgs e) =>
             {                
+                try
+                {
                 // The server's divergence check runs before any confirmation so a shipment with
                 // discrepancies is never finalized from this screen.
                 var emDivergencia = await Ws.PreSaidaConferenciaCegaWs.VerificaDivergenciaConferenciaCegaAsync(_preSaida.SaidaCodigo);
@@ -250,14 +252,26 @@ namespace FenreNix.Paginas.PreSaida.Separacao
                     // to a pending expedition.
                     paginaImprimirEtiqueta.Disappearing += async (sender2, e2) =>
                     {
+                        try
+                        {
                         if (await DisplayAlert("Expedição", "Deseja incluir esse pedido em uma expedição?", "Sim", "Não"))
                         {
                             var expedicoes = await ExpedicaoWs.ListaPendente();
 
                             await Navigation.PushAsync(new ListaExpedicaoViaSeparacaoConferenciaPage(expedicoes, preSaida, false));
                         }
+                        }
+                        catch (Exception ex2)
+                        {
+                            Util.ExibeMensagem("Erro", "Falha ao listar expedições: " + ex2.Message);
+                        }
                     };
                     await Navigation.PushModalAsync(paginaImprimirEtiqueta);
+                }
+                }
+                catch (Exception ex)
+                {
+                    Util.ExibeMensagem("Erro", "Falha ao finalizar conferência: " + ex.Message);
                 }
             });
 
