@@ -49,6 +49,8 @@ namespace FenreNix.Paginas.PreSaida.Separacao
             // the print page.
             tbPrint.Clicked += async (sender, e) =>
             {
+                try
+                {
                 var preSaidaXIds = await PreSaidaSeparacaoWs.ListaPreSaidaPendenteSepacaoAsync(0, 0);
                 var saidaXId = new AppWms.Classes.Galrivan.PreSaidaGalrivan();
 
@@ -63,6 +65,11 @@ namespace FenreNix.Paginas.PreSaida.Separacao
                 }
 
                 Navigation.PushModalAsync(new AppWms.Paginas.Etiqueta.ImprimirEtiquetaPalletSeparacaoPage(saidaXId.SaidaCodigo, ""));
+                }
+                catch (Exception ex)
+                {
+                    Util.ExibirExcecao(ex);
+                }
             };
 
             ToolbarItems.Add(tbPrint);
@@ -443,7 +450,7 @@ namespace FenreNix.Paginas.PreSaida.Separacao
             }
             catch (Exception erro)
             {
-                string m = erro.Message;
+                Util.ExibeMensagem("Erro", "Falha durante procedimento: " + erro.Message);
             }
         }
 
