@@ -24,7 +24,12 @@ namespace FenreNix.Paginas.RessuprimentoPicking
             Title = "Conclusão Picking";
             CarregarDependencias();
             // CarregarDependencias swallows its errors, so if loading failed _suprimento is null
-            // here and the constructor throws on this line.
+            // here and the page returns to the main menu instead of being built.
+            if (_suprimento == null)
+            {
+                Device.BeginInvokeOnMainThread(async () => await Util.RetornarParaMenuPrincipal());
+                return;
+            }
             Title = $"Conclusão Picking {_suprimento.Codigo}";
 
             InscreverMessagingCenter();
@@ -133,7 +138,7 @@ namespace FenreNix.Paginas.RessuprimentoPicking
             // The delay lets the page finish appearing before focus is requested, so the keyboard
             // and scanner input go to the barcode field.
             await Task.Delay(600);
-            _txtCodigoBarras.Focus();
+            _txtCodigoBarras?.Focus();
         }
 
         protected override bool OnBackButtonPressed()
