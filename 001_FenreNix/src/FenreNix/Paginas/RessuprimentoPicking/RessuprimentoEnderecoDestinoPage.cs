@@ -127,7 +127,7 @@ namespace FenreNix.Paginas.RessuprimentoPicking
                 // recorded.
                 await BuscaEnderecamento();
 
-                if (string.IsNullOrEmpty(_txtCodigoBarras.Text))
+                if (string.IsNullOrWhiteSpace(_txtCodigoBarras.Text))
                     return;
 
                 if (!await Util.ObterDecisaoUsuario("Finalizar", "Tem certeza que deseja finalizar o ressuprimento?", "Sim", "Não"))
