@@ -364,16 +364,14 @@ namespace FenreNix.Paginas.ContagemCountback
                     var detalheProduto = _contagemProdutoView.Produto;
                     await Task.Delay(600);
                     // For the database named here the quantity is left empty and focused; for
-                    // other databases a product with QuantidadeUnidadePrincipal above 1 gets that
-                    // value pre-filled.
+                    // other databases a product with QuantidadeUnidadePrincipal above 1 gets one
+                    // package pre-filled.
                     if (App.Logado.NomeBancoDados.ToUpper() != "BD_DDSWMS_TWELVE")
                     {
                         if (detalheProduto.QuantidadeUnidadePrincipal > 1)
                         {
-                            // The pre-filled value is later multiplied again by
-                            // QuantidadeUnidadePrincipal when Ok is pressed, e.g. a pre-filled 12
-                            // is sent as 144.
-                            _txtQuantidade.Text = detalheProduto.QuantidadeUnidadePrincipal.ToString();
+                            // One package, which Ok multiplies by QuantidadeUnidadePrincipal.
+                            _txtQuantidade.Text = "1";
                         }
                     }
                     else

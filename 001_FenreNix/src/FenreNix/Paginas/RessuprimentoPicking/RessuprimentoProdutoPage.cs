@@ -329,7 +329,8 @@ namespace FenreNix.Paginas.RessuprimentoPicking
                     {
                         if (detalheProduto.QuantidadeUnidadePrincipal > 1)
                         {
-                            _txtQuantidade.Text = detalheProduto.QuantidadeUnidadePrincipal.ToString();
+                            // One package, which Ok multiplies by QuantidadeUnidadePrincipal.
+                            _txtQuantidade.Text = "1";
                             return;
                         }
                     }
