@@ -329,8 +329,12 @@ namespace FenreNix.Paginas.Romaneio
             await Navigation.PushAsync(scan);
             // The result arrives off the UI thread, so popping the page and touching the entry are
             // moved to the main thread.
+            int lido = 0;
             scan.OnScanResult += (result) =>
             {
+                if (System.Threading.Interlocked.Exchange(ref lido, 1) == 1)
+                    return;
+                scan.IsScanning = false;
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     // The scanner page is popped before Adicionar runs, so any message or the
@@ -608,6 +612,7 @@ namespace FenreNix.Paginas.Romaneio
             catch (Exception ex)
             {
                 Util.ExibeMensagem("Romaneio", "Houve um erro ao adicionar a NF-e: " + chaveAcesso + "." + ex.Message);
+                return false;
             }
 
             return true;
