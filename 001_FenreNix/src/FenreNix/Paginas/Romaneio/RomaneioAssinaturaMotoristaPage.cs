@@ -56,7 +56,7 @@ namespace FenreNix.Paginas.Romaneio
 
             assinatura = new SignaturePad.Forms.SignaturePadView
             {
-                HeightRequest = DeviceDisplay.MainDisplayInfo.Height / 1.25,
+                HeightRequest = DeviceDisplay.MainDisplayInfo.Height / DeviceDisplay.MainDisplayInfo.Density / 1.25,
                 CaptionText = "Assinatura",
                 CaptionFontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
                 ClearText = "Limpar",
