@@ -422,7 +422,15 @@ namespace FenreNix.Paginas.Romaneio
             await this.Navigation.PushAsync(scan);
             // The handler is attached after the push, so it fires only for scans made while this
             // scanner page is open.
+            bool lido = false;
             scan.OnScanResult += (result) =>
+            {
+                if (lido)
+                {
+                    return;
+                }
+                lido = true;
+                scan.IsScanning = false;
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     await Navigation.PopAsync();
@@ -433,6 +441,7 @@ namespace FenreNix.Paginas.Romaneio
                         await Adicionar(true);
                     }
                 });
+            };
         }
 
         public async Task Adicionar(bool viaCamera)
