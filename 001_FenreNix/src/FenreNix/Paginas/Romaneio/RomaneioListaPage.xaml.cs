@@ -200,8 +200,10 @@ namespace FenreNix.Paginas.Romaneio
                 {
                     // The filter is parsed as an int, so a leading-zero entry like "007" matches
                     // Ids containing "7"; text that is not a whole number, or exceeds int range,
-                    // throws here from the TextChanged handler.
-                    lista = _lista.Where(m => m.Id.ToString().ToUpper().Contains(int.Parse(filtro.ToString()).ToString()));
+                    // is matched as typed.
+                    int numeroFiltro;
+                    string busca = int.TryParse(filtro, out numeroFiltro) ? numeroFiltro.ToString() : filtro;
+                    lista = _lista.Where(m => m.Id.ToString().ToUpper().Contains(busca));
                 }
                 _listView.ItemsSource = lista;
                 // Carrier choices are rebuilt from the Id-filtered set, so only carriers present
@@ -233,8 +235,8 @@ namespace FenreNix.Paginas.Romaneio
         {
             try
             {
-                // A manifest with a null carrier name throws here when the list is enumerated.
-                var lista = _lista.Where(m => m.NomeTransportadora.Equals(transportadora, StringComparison.OrdinalIgnoreCase));
+                // A manifest with a null carrier name only matches a null selection.
+                var lista = _lista.Where(m => string.Equals(m.NomeTransportadora, transportadora, StringComparison.OrdinalIgnoreCase));
                 _listView.ItemsSource = lista;
                 _qtdRomaneios.Text = "Quantidade de Romaneios Encontrados: " + lista.Count().ToString();
                 return lista;
