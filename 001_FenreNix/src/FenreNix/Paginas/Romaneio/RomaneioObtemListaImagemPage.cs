@@ -84,7 +84,7 @@ namespace FenreNix.Paginas.Romaneio
                             BackgroundColor = Color.Transparent
                         };
 
-                        btnExcluir.SetBinding(Button.CommandParameterProperty, "EnderecoImagem");
+                        btnExcluir.SetBinding(ImageButton.CommandParameterProperty, "EnderecoImagem");
                         btnExcluir.Clicked += ExcluirClicked;
 
                         var col = new StackLayout { Orientation = StackOrientation.Horizontal, HorizontalOptions= LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Padding = 5, Children = { imagens, btnExcluir } };
@@ -280,9 +280,9 @@ namespace FenreNix.Paginas.Romaneio
                                 imagem = null;
                             }
                         }
-                        catch (System.Exception)
+                        catch (System.Exception ex)
                         {
-                            throw;
+                            Util.ExibeMensagem("Erro", ex.Message);
                         }
 
                     })
