@@ -13,8 +13,8 @@ namespace FenreNix.Ws
     public class FracionamentoWs
     {
         /// <summary>
-        /// An empty response gives an empty list. Text containing "ERRO" in any letter case is
-        /// raised as the error message; anything else is parsed as JSON.
+        /// An empty response gives an empty list. Text that is not a JSON array and contains "ERRO"
+        /// in any letter case is raised as the error message; anything else is parsed as JSON.
         /// </summary>
         public static async Task<List<Fracionamento>> ListarPendentes()
         {
@@ -23,9 +23,9 @@ namespace FenreNix.Ws
 
             if (!json.Equals(""))
             {
-                // The check runs on the raw JSON, so a valid record whose text contains "erro"
-                // would also be treated as a failure.
-                if (json.ToUpper().Contains("ERRO"))
+                // A JSON array is a valid list, so only a response that is not an array is
+                // checked for "erro".
+                if (!json.TrimStart().StartsWith("[") && json.ToUpper().Contains("ERRO"))
                 {
                     throw new Exception(json);
                 }
@@ -41,7 +41,7 @@ namespace FenreNix.Ws
 
             if (!json.Equals(""))
             {
-                if (json.ToUpper().Contains("ERRO"))
+                if (!json.TrimStart().StartsWith("[") && json.ToUpper().Contains("ERRO"))
                 {
                     throw new Exception(json);
                 }
@@ -57,7 +57,7 @@ namespace FenreNix.Ws
 
             if (!json.Equals(""))
             {
-                if (json.ToUpper().Contains("ERRO"))
+                if (!json.TrimStart().StartsWith("[") && json.ToUpper().Contains("ERRO"))
                 {
                     throw new Exception(json);
                 }
