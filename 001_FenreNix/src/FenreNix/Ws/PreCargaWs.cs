@@ -103,7 +103,7 @@ namespace FenreNix.Ws
         {
             string param = $"idPreCargaItem={idPreCargaItem}" +
                 $"&idEnderecoDestino={idEnderecoDestino}" +
-                $"&quantidadeMovimentar={quantidadeMovimentar}";
+                $"&quantidadeMovimentar={quantidadeMovimentar.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
 
             string resposta = await Util.SendRequest($"PreCarga/MovimentarItem?" +
                 $"{param}", App.UrlPrincipal, App.UrlPorta);
