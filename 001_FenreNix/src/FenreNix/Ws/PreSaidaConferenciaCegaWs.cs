@@ -254,7 +254,7 @@ namespace FenreNix.Ws
                                                   App.UrlPrincipal,
                                                   App.UrlPorta);
 
-            if (response.ToUpper().Contains("ERRO"))
+            if (response.ToUpper().Contains("ERRO") && !response.TrimStart().StartsWith("["))
             {
                 throw new Exception(response);
             }
