@@ -4,6 +4,7 @@ using AppWms;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Threading.Tasks;
 
 namespace FenreNix.Ws
@@ -49,7 +50,7 @@ namespace FenreNix.Ws
             bool retorno = false;
             try
             {
-                string uri = $"SuprimentoPicking/DefinirRealizado?idUsuario={App.Logado.CodUsuario.ToString()}&idSuprimento={idSuprimento.ToString()}&tipoRessuprimento={tipoRessuprimento}&quantidadeTotal={quantidadeTotal.ToString()}";
+                string uri = $"SuprimentoPicking/DefinirRealizado?idUsuario={App.Logado.CodUsuario.ToString()}&idSuprimento={idSuprimento.ToString()}&tipoRessuprimento={tipoRessuprimento}&quantidadeTotal={quantidadeTotal.ToString(CultureInfo.InvariantCulture)}";
                 var response = await Util.SendRequest(uri, App.UrlPrincipal, App.UrlPorta);
                 retorno = JsonConvert.DeserializeObject<bool>(response);
             }
@@ -66,7 +67,7 @@ namespace FenreNix.Ws
             ResponseDTO retorno = new ResponseDTO();
             try
             {
-                string uri = $"SuprimentoPicking/GeraRessuprimentoPickingAutomatico?codCliente={codCliente.ToString()}&codProduto={codProduto.ToString()}&codGalpaoItemPicking={codGalpaoItemPicking.ToString()}&loteFiltro={loteFiltro}&dataValidadeFiltro={dataValidadeFiltro.ToString("yyyy-MM-dd")}&quantidade={quantidadeNecessaria}&idUsuario={App.Logado.CodUsuario.ToString()}";
+                string uri = $"SuprimentoPicking/GeraRessuprimentoPickingAutomatico?codCliente={codCliente.ToString()}&codProduto={codProduto.ToString()}&codGalpaoItemPicking={codGalpaoItemPicking.ToString()}&loteFiltro={loteFiltro}&dataValidadeFiltro={dataValidadeFiltro.ToString("yyyy-MM-dd")}&quantidade={quantidadeNecessaria.ToString(CultureInfo.InvariantCulture)}&idUsuario={App.Logado.CodUsuario.ToString()}";
                 var response = await Util.SendRequest(uri, App.UrlPrincipal, App.UrlPorta);
                 retorno = JsonConvert.DeserializeObject<ResponseDTO>(response);
             }
