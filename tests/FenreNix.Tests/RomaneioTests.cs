@@ -8,7 +8,7 @@ namespace FenreNix.Tests
         const string NaoConferida = "35241212345678000199550010000012351000012355";
         const string EmOutroRomaneio = "35241212345678000199550010000012361000012365";
 
-        static Sessao Detalhe()
+        static Sessao Detalhe(string motorista = "JOAO SILVA")
         {
             var s = new Sessao();
             s.Entrar("bruno", "456");
@@ -16,7 +16,7 @@ namespace FenreNix.Tests
             s.Menu("Adicionar");
             s.Rodar("item " + s.Num("ListView") + " 1");
             s.Rodar("item " + s.Num("ListView") + " 1");
-            s.Digitar("Entry [", "JOAO SILVA");
+            s.Digitar("Entry [", motorista);
             s.Tocar("Button: Avançar");
             Assert.Contains("[RomaneioDetalhePage]", s.Tela);
             return s;
@@ -31,7 +31,8 @@ namespace FenreNix.Tests
         [Fact]
         public void CriaORomaneioAdicionaANfAssinaEFinaliza()
         {
-            using var s = Detalhe();
+            using var s = Detalhe("SILVA & FILHOS");
+            Assert.Contains("Label: SILVA & FILHOS", s.Tela);
             s.Tocar("Button: Adicionar NF-e");
             AdicionarNf(s, Conferida);
             s.Menu("Voltar");

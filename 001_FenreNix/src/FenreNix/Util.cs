@@ -105,7 +105,16 @@ namespace FenreNix
             if (!query.Contains("?"))
                 return;
 
-            string[] querys = query.Substring(query.IndexOf("?") + 1).Split('&');
+            // A piece without '=' is the rest of the value before it, cut at an '&' that the
+            // value held, so it is joined back and escaped with it.
+            var querys = new List<string>();
+            foreach (string parte in query.Substring(query.IndexOf("?") + 1).Split('&'))
+            {
+                if (querys.Count > 0 && !parte.Contains("="))
+                    querys[querys.Count - 1] += "&" + parte;
+                else
+                    querys.Add(parte);
+            }
 
             string urlTratada = query.Substring(0, query.IndexOf("?") + 1);
             string parametrosTratados = "";

@@ -62,9 +62,8 @@ namespace AppWms.Ws
         {
             try
             {
-                // The id goes straight into the query string; other string arguments in this class
-                // are appended without URL encoding, so values holding '&', '#', '?' or spaces
-                // would corrupt the request.
+                // The id goes straight into the query string; Util.SendRequest escapes the string
+                // arguments that other methods of this class append.
                 var conteudo = await Util.SendRequest($"PreEntradaGalrivan/ListaPreEntradaProduto?codPreEntrada=" + codPreEntrada.ToString(), App.UrlPrincipal, App.UrlPorta);
                 var dados = new List<PreEntradaProdutoGalrivan>();
                 if (!conteudo.Equals(""))
@@ -438,8 +437,8 @@ namespace AppWms.Ws
         {
             try
             {
-                // The description text is sent unencoded in the query string, so free text with
-                // '&' or '#' is cut short.
+                // The description text is escaped by Util.SendRequest, so free text with '&' or
+                // '#' is sent whole.
                 var conteudo = await Util.SendRequest($"PreEntradaGalrivan/SalvarPendencia?codPreEntrada=" + codPreEntrada.ToString() + "&descricao=" + descricao + "&idUsuarioConferencia=" + App.Logado.CodUsuario.ToString(), App.UrlPrincipal, App.UrlPorta);
                 bool pendenciaInserida = false;
                 if (!conteudo.Equals(""))

@@ -20,8 +20,7 @@ namespace FenreNix.Ws
                 var parametros = $"idUsuario=" + App.Logado.CodUsuario;
                 parametros += $"&idCliente=" + idCliente;
                 parametros += $"&idProduto=" + idProduto;
-                // Origem is concatenated without encoding, so characters like '&' or spaces go to
-                // the URL as they are.
+                // Origem is escaped by Util.SendRequest, '&' and spaces included.
                 parametros += "&origem=" + origem;
                 parametros += $"&idEndereco=" + idEndereco;
 

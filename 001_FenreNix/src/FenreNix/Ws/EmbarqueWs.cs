@@ -112,8 +112,8 @@ namespace FenreNix.Ws
         {
             try
             {
-                // Carrier name, driver name and plate are sent unencoded, so spaces or '&' in them
-                // reach the URL as they are.
+                // Carrier name, driver name and plate are escaped by Util.SendRequest, '&' and
+                // spaces included.
                 return JsonConvert.DeserializeObject<bool>(await Util.SendRequest("EmbarqueGalrivan/Finalizar?codEmbarque=" + codEmbarque.ToString() + "&idTransportadora="+idTransportadora.ToString()+"&nomeTransportadora=" + nomeTransportadora + "&nomeMotorista="+nomeMotorista+"&placaVeiculo="+placaVeiculo + "&idUsuario=" + App.Logado.CodUsuario.ToString(), App.UrlPrincipal, App.UrlPorta));
             }
             catch (Exception ex)

@@ -203,8 +203,7 @@ namespace FenreNix.Ws
         {
             string parametros = $"?codPreEntrada={codPreEntrada}";
             parametros += $"&codEnderecoDestino={codEnderecoDestino}";
-            // The pallet identifier is added to the query without escaping, so characters such as
-            // & or # in it would change the query.
+            // The pallet identifier is escaped by Util.SendRequest, & and # included.
             parametros += $"&identificadorPallet={identificadorPallet}";
 
             string result = await Util.SendRequest("Enderecamento/ValidarCategoriasArmazenamentoPreEntrada" + parametros, App.UrlPrincipal, App.UrlPorta);

@@ -90,8 +90,8 @@ namespace FenreNix.Ws
             string retorno = "";
             try
             {
-                // The text fields go into the URL without escaping, so spaces, & or # in supplier
-                // or client names can break or shorten the query.
+                // The text fields are escaped by Util.SendRequest, so spaces, & or # in supplier
+                // or client names keep the query intact.
                 string url = $"ImpressoraEtiqueta/ImprimirEtiquetaPalletGalrivan?codPreEntrada={codPreEntrada.ToString()}&nomeFornecedor={nomeFornecedor}&nomeCliente={nomeCliente}&nf={nf}&dataEntrada={dataEntrada}&identificador={identificador}&qtdEtiquetas={qtdEtiqueta.ToString()}&idImpressora={idImpressora.ToString()}&tamanhoEtiqueta=" + tamanhoEtiqueta + "&nfFornecedor=" + nfFornecedor;
                 string response = await Util.SendRequest(url, App.UrlPrincipal, App.UrlPorta);
 

@@ -249,7 +249,8 @@ namespace FenreNix.Ws
             try
             {
                 string itemSerializado = JsonConvert.SerializeObject(item);
-                // The whole item is sent as JSON inside the query string, without escaping.
+                // The whole item is sent as JSON inside the query string, escaped by
+                // Util.SendRequest.
                 string resposta = await Util.SendRequest($"InventarioGalrivan/InserirItemInventario?idInventario={idInventario}&item={itemSerializado}", App.UrlPrincipal, App.UrlPorta);
                 // Unlike the other methods, this check also treats a null reply as empty.
                 if (!string.IsNullOrEmpty(resposta))

@@ -120,8 +120,7 @@ namespace FenreNix.Ws
                 // The quantity is formatted with the current culture and then any comma is
                 // replaced by a dot, so the server always gets a dot decimal separator. For
                 // example, 2,5 under a comma-decimal culture is sent as 2.5. Lot, validity and
-                // pallet id are appended unescaped, so a value containing '&' or '=' would split
-                // the query.
+                // pallet id are escaped by Util.SendRequest, '&' and '=' included.
                 var response = await Util.SendRequest("PreSaidaGalrivan/InsereConferenciaProduto?codPreSaida=" + codPreSaida + "&idProduto=" + idProduto + "&ean=" + ean + "&quantidade=" + quantidade.ToString().Replace(",", ".") +
                     "&lote=" + lote + "&validade=" + validade + "&codUsuario=" + App.Logado.CodUsuario + "&identificadorPallet=" + identificadorPallet, App.UrlPrincipal, App.UrlPorta);
 

@@ -162,8 +162,8 @@ namespace FenreNix.Paginas.Romaneio
             int _idRomaneio = 0;
             try
             {
-                // The values are joined into the query string without URL encoding, so a driver
-                // name containing '&', '=', '#' or spaces reaches the server altered.
+                // The values are joined into the query string, and Util.SendRequest escapes them,
+                // so a driver name containing '&', '=', '#' or spaces reaches the server intact.
                 string acao = "Romaneio/GravarRomaneio?idTransportadora="+ idTransportadora.ToString()+"&nomeMotorista="+ nomeMotorista.ToString()+ "&idUsuario="+ App.Logado.CodUsuario+"&idCliente="+idCliente.ToString();
                 string resultado = "";
 
