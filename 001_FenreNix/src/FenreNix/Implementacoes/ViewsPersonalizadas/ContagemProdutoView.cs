@@ -217,9 +217,8 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
         protected override void ValidarProduto()
         {
 
-            // Returning from the product selection screen consumes this flag once and keeps batch,
-            // expiry and quantity as they are. Only the next validation after the return is
-            // skipped.
+            // A validation raised while the product chosen on the selection screen is filled in
+            // consumes this flag and keeps batch, expiry and quantity as they are.
             if (RetornoBuscaSelecaoProduto)
             {
                 RetornoBuscaSelecaoProduto = false;

@@ -176,11 +176,12 @@ namespace FenreNix.Implementacoes.ViewsPersonalizadas
             });
             MessagingCenter.Subscribe<FenreNix.Paginas.Outros.BuscaSelecaoProdutoPage, AppWms.Classes.Galrivan.PreEntradaProdutoGalrivan>(this, "ProdutoSelecionado", (sender, prod) =>
             {
-                // The flag makes the next ValidarProduto return once without querying, because the
-                // chosen product is already set and refilling the text would trigger validation.
+                // The flag makes a ValidarProduto raised by the refill return without querying,
+                // because the chosen product is already set; it is cleared once the refill is done.
                 RetornoBuscaSelecaoProduto = true;
                 Produto = prod;
                 PreencherDadosProduto(Produto.Ean);
+                RetornoBuscaSelecaoProduto = false;
             });
         }
 
