@@ -64,7 +64,8 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
                 else if (_txtCodPreSaida.Text.Trim().Length > 12)
                     return;
 
-                SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+                if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                    SelecionaPreSaidaAsync(codPreSaida);
             };
 
             var btnQrCode = new Button { WidthRequest = 80, ImageSource = "camera.png", HorizontalOptions = LayoutOptions.End };
@@ -142,7 +143,8 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
                 else if (_txtCodPreSaida.Text.Trim().Length > 12)
                     return;
 
-                SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+                if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                    SelecionaPreSaidaAsync(codPreSaida);
             };
 
             var stackTxtPreSaida = new StackLayout

@@ -62,7 +62,8 @@ namespace AppWms.Paginas.PreSaida.Expedicao
                     return;
                 // Not awaited: SelecionaPreSaidaAsync is async void, so this handler returns
                 // before the permission check and navigation finish.
-                SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+                if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                    SelecionaPreSaidaAsync(codPreSaida);
 
             };
 
@@ -147,7 +148,8 @@ namespace AppWms.Paginas.PreSaida.Expedicao
                         _txtCodPreSaida.Text = int.Parse(_txtCodPreSaida.Text.Substring(0, 6)).ToString();
                     else if (_txtCodPreSaida.Text.Trim().Length > 12)
                         return;
-                    SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+                    if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                        SelecionaPreSaidaAsync(codPreSaida);
                 }
             };
 
@@ -317,7 +319,8 @@ namespace AppWms.Paginas.PreSaida.Expedicao
                 _txtCodPreSaida.Text = int.Parse(_txtCodPreSaida.Text.Substring(0, 6)).ToString();
             else if (_txtCodPreSaida.Text.Trim().Length > 12)
                 return;
-            SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+            if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                SelecionaPreSaidaAsync(codPreSaida);
 
         }
         /// <summary>
@@ -390,7 +393,8 @@ namespace AppWms.Paginas.PreSaida.Expedicao
                     _txtCodPreSaida.Text = int.Parse(_txtCodPreSaida.Text.Substring(0, 6)).ToString();
                 else if (_txtCodPreSaida.Text.Trim().Length > 12)
                     return;
-                SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+                if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                    SelecionaPreSaidaAsync(codPreSaida);
             }
         }
 

@@ -59,7 +59,8 @@ namespace AppWms.Paginas.PreSaida.Separacao
                 {
                     return;
                 }
-                SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+                if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                    SelecionaPreSaidaAsync(codPreSaida);
             };
 
             var btnBipar = new Button { ImageSource = "camera.png", WidthRequest = 80, HorizontalOptions = LayoutOptions.End };
@@ -137,7 +138,8 @@ namespace AppWms.Paginas.PreSaida.Separacao
                 {
                     return;
                 }
-                SelecionaPreSaidaAsync(int.Parse(_txtCodPreSaida.Text));
+                if (int.TryParse(_txtCodPreSaida.Text, out int codPreSaida))
+                    SelecionaPreSaidaAsync(codPreSaida);
             };
 
             var stlLeitura = new StackLayout
