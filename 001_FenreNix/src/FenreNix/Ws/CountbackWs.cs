@@ -73,7 +73,7 @@ namespace FenreNix.Ws
                 // Lote and DataValidade go into the query as raw strings; DataValidade uses its
                 // default ToString format.
                 var parametros = $"idCountback=" + contagem.CodigoCountback;
-                parametros += $"&qtdContado=" + contagem.QtdContado;
+                parametros += $"&qtdContado=" + contagem.QtdContado.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 parametros += "&lote=" + contagem.Lote;
                 parametros += "&dataValidade=" + contagem.DataValidade;
 

@@ -70,7 +70,7 @@ namespace FenreNix.Ws
                 $"&idEndereco={item.CodigoEnderecamento}" +
                 $"&idProduto={item.CodigoProduto}" +
                 $"&ean={item.EAN}" +
-                $"&quantidade={item.Bipagem.QuantidadeItem}" +
+                $"&quantidade={item.Bipagem.QuantidadeItem.ToString(System.Globalization.CultureInfo.InvariantCulture)}" +
                 $"&lote={System.Uri.EscapeDataString(item.Lote)}" +
                 $"&dataValidade={item.DataValidade.ToString("yyyy-MM-dd")}" +
                 $"&idUsuarioBipagem={item.Bipagem.CodigoUsuario}" +
