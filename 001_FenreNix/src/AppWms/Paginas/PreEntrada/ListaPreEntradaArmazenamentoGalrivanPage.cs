@@ -306,7 +306,9 @@ namespace AppWms.Paginas.PreEntrada
             }
             catch (Exception ex)
             {
-                var msg = ex.Message;
+                await DisplayAlert("Erro", ex.Message, "Ok");
+                _txtCodPreEntrada.Text = "";
+                _txtCodPreEntrada.Focus();
             }
         }
 

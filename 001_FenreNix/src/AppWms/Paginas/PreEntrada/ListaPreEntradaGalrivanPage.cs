@@ -385,9 +385,11 @@ namespace AppWms.Paginas.PreEntrada
             }
             catch (Exception ex)
             {
-                // Errors here are caught and not shown, which keeps this fire-and-forget call from
+                // Errors here are caught and shown, which keeps this fire-and-forget call from
                 // crashing the page.
-                var msg = ex.Message;
+                await DisplayAlert("Erro", ex.Message, "Ok");
+                _txtCodPreEntrada.Text = "";
+                _txtCodPreEntrada.Focus();
             }
         }
 

@@ -290,7 +290,9 @@ namespace AppWms.Paginas.PreSaida.Expedicao
             }
             catch (Exception err)
             {
-                string a = err.Message;
+                await DisplayAlert("Erro", err.Message, "Ok");
+                _txtCodPreSaida.Text = "";
+                _txtCodPreSaida.Focus();
             }
         }
 

@@ -325,7 +325,9 @@ namespace AppWms.Paginas.PreSaida.Separacao
             }
             catch (Exception ex)
             {
-                var x = ex.Message;
+                await DisplayAlert("Erro", ex.Message, "Ok");
+                _txtCodPreSaida.Text = "";
+                _txtCodPreSaida.Focus();
             }
         }
 
