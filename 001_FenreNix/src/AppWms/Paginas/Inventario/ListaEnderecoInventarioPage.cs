@@ -300,7 +300,7 @@ namespace AppWms.Paginas.Inventario
             }
             catch (Exception ex)
             {
-                string msg = ex.Message;
+                Util.ExibeMensagem("Erro", ex.Message);
             }
         }
 

@@ -320,7 +320,7 @@ namespace AppWms.Paginas.PreEntrada
             }
             catch (Exception e)
             {
-                var msgErro = e.Message;
+                FenreNix.Util.ExibeMensagem("Erro", e.Message);
             }
         }
 

@@ -87,7 +87,7 @@ namespace FenreNix.Paginas.Embarque
                 }
                 catch (Exception ex)
                 {
-                    var erro = ex.Message;
+                    Util.ExibeMensagem("Erro", ex.Message);
                 }
             };
             Content = new ScrollView

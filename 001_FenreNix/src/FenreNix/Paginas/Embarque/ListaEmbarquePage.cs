@@ -156,9 +156,8 @@ namespace FenreNix.Paginas.Embarque
             }
             catch (Exception ex)
             {
-                // Any failure in the lookup or navigation is caught here and the message kept only
-                // in a local, so the user sees no error.
-                var message = ex.Message;
+                // Any failure in the lookup or navigation is caught here and shown to the user.
+                Util.ExibeMensagem("Erro", ex.Message);
             }
         }
        

@@ -156,7 +156,7 @@ namespace FenreNix.Paginas.Etiqueta
                 }
                 catch (Exception ex)
                 {
-                    var erro = ex.Message;
+                    Util.ExibeMensagem("Erro", ex.Message);
                 }
             };
             var stack = new StackLayout

@@ -146,9 +146,8 @@ namespace FenreNix.Paginas.Expedicao
             }
             catch (Exception ex)
             {
-                // Errors are dropped here, so a failed detail call leaves the user on this list
-                // with no message.
-                var a = ex.Message;
+                // Errors are shown here, and a failed detail call leaves the user on this list.
+                Util.ExibeMensagem("Erro", ex.Message);
             }
         }
     }
