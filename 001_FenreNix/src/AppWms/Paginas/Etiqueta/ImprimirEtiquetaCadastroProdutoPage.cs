@@ -84,8 +84,7 @@ namespace AppWms.Paginas.Etiqueta
                 catch (Exception err)
                 {
                     // Exceptions are caught here and shown to the user, and the modal stays open.
-                    var error = err.Message;
-                    Util.ExibeMensagem("Erro", error);
+                    Util.ExibeMensagem("Erro", err.Message);
                 }
             };
 

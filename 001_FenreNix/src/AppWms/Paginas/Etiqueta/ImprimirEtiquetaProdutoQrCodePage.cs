@@ -142,12 +142,11 @@ namespace AppWms.Paginas.Etiqueta
                     // opening the page again.
                     await Navigation.PopModalAsync();
                 }
-                catch (Exception exepetion)
+                catch (Exception ex)
                 {
                     // Exceptions are caught here and shown to the user; the page stays open so
                     // the job can be retried.
-                    string erro = exepetion.Message;
-                    Util.ExibeMensagem("Erro", erro);
+                    Util.ExibeMensagem("Erro", ex.Message);
                 }
             };
 

@@ -74,11 +74,10 @@ namespace AppWms.Paginas.Etiqueta
 					if (impresso != "")
 						Util.ExibeMensagem("Erro", impresso);
 				}
-				catch (Exception exepetion)
+				catch (Exception ex)
 				{
 					// Exceptions are caught here and their message is shown to the user.
-					string erro = exepetion.Message;
-					Util.ExibeMensagem("Erro", erro);
+					Util.ExibeMensagem("Erro", ex.Message);
 				}
 
 			};

@@ -120,8 +120,7 @@ namespace FenreNix.Paginas.Expedicao
                 }
                 catch (Exception erro)
                 {
-                    var tt = erro.Message;
-                    await DisplayAlert("Erro", tt, "OK");
+                    await DisplayAlert("Erro", erro.Message, "OK");
                 }
             };
             this.Listar();

@@ -295,8 +295,7 @@ namespace AppWms.Paginas.PreSaida.ConferenciaCega
             }
             catch (Exception ex)
             {
-                string erro = ex.Message;
-                await DisplayAlert("Erro", erro, "Ok");
+                await DisplayAlert("Erro", ex.Message, "Ok");
                 _txtCodPreSaida.Text = "";
                 _txtCodPreSaida.Focus();
             }
