@@ -580,14 +580,14 @@ namespace FenreNix.Paginas.Derrubada
             // A semicolon-separated code with exactly 7 fields carries the product code in field
             // 6, the lot in field 1 and the validity in field 2. Any other code is looked up as a
             // plain barcode.
-            string[] letters = codBarra.Split(';');
+            string[] campos = codBarra.Split(';');
             int codProduto = 0;
 
 
-            if (letters.Length == 7 && int.TryParse(letters[6], out codProduto))
+            if (campos.Length == 7 && int.TryParse(campos[6], out codProduto))
             {
-                _lote = letters[1];
-                _validade = letters[2];
+                _lote = campos[1];
+                _validade = campos[2];
 
             }
 
@@ -729,13 +729,13 @@ namespace FenreNix.Paginas.Derrubada
                 bool OkControladoPorLoteChecked = !_controladoPorLote;
                 bool OkControladoPorValidadeChecked = !_controladoPorValidade;
 
-                StackLayout teste = ((_scrollDerrubadaProduto.Children[i] as Frame).Content) as StackLayout;
+                StackLayout linha = ((_scrollDerrubadaProduto.Children[i] as Frame).Content) as StackLayout;
 
                 // Rows are matched by reading the label texts back, so indexes 1, 3 and 4 depend
                 // on the child order in CarregarProdutosDerrubada.
-                var produto = (Label)teste.Children[1];
-                var lote = (Label)teste.Children[3];
-                var validade = (Label)teste.Children[4];
+                var produto = (Label)linha.Children[1];
+                var lote = (Label)linha.Children[3];
+                var validade = (Label)linha.Children[4];
 
                 // The product label reads "code - description", so the first space-separated piece
                 // is the product code.
@@ -748,15 +748,15 @@ namespace FenreNix.Paginas.Derrubada
                 // same dd/MM/yyyy form that _validade is compared in.
                 var validadeArr = validade.Text.Split(':');
 
-                var cosProdLista = produtoQtd[0];
+                var codProdLista = produtoQtd[0];
                 var loteLista = loteArr[2];
                 var validadeLista = validadeArr[1];
 
-                var checkImage = (CheckBox)teste.Children[5];
+                var checkImage = (CheckBox)linha.Children[5];
 
                 try
                 {
-                    if (cosProdLista.Trim() == _codProduto.Trim())
+                    if (codProdLista.Trim() == _codProduto.Trim())
                     {
                         ExisteEndereco = true;
 
