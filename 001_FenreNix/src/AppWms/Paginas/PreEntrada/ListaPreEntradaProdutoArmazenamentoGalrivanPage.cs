@@ -318,7 +318,7 @@ namespace AppWms.Paginas.PreEntrada
                             // both. It needs one pre-receipt row that matches every controlled
                             // field. Lots are compared in upper case with '-' and '/' removed, so
                             // "ab-12/3" matches "AB123". The row's product is not compared here.
-                            var bl2 = false;
+                            var encontrouLoteValidade = false;
                             if (dataValidade.Year > 1 || lote != "")
                             {
                                 for (var i = 0; i < _lista.Count; i++)
@@ -328,7 +328,7 @@ namespace AppWms.Paginas.PreEntrada
                                         if (_lista[i].Validade.Date == dataValidade.Date
                                             && _lista[i].Lote.ToUpper().Replace("-","").Replace("/","") == lote.ToUpper().Replace("-","").Replace("/",""))
                                         {
-                                            bl2 = true;
+                                            encontrouLoteValidade = true;
                                             break;
                                         }
                                     }
@@ -336,18 +336,18 @@ namespace AppWms.Paginas.PreEntrada
                                     {
                                         if (_lista[i].Validade.Date == dataValidade.Date)
                                         {
-                                            bl2 = true;
+                                            encontrouLoteValidade = true;
                                             break;
                                         }
                                     }
                                     else if (lote != "" && _lista[i].Lote.ToUpper().Replace("-", "").Replace("/", "") == lote.ToUpper().Replace("-", "").Replace("/", ""))
                                     {
-                                        bl2 = true;
+                                        encontrouLoteValidade = true;
                                         break;
                                     }
                                 }
 
-                                if (!bl2)
+                                if (!encontrouLoteValidade)
                                 {
                                     FenreNix.Util.ExibeMensagem("Consistência", "Não foi localizado nenhum produto com o EAN, lote e validade nessa Pré-Entrada");
                                     return;
@@ -451,9 +451,9 @@ namespace AppWms.Paginas.PreEntrada
                                         return;
                                     }
 
-                                    var bl3 = await this.DisplayAlert("Categorização", msgCategoria + Environment.NewLine + "Deseja continuar?", "Sim", "Não");
+                                    var continuar = await this.DisplayAlert("Categorização", msgCategoria + Environment.NewLine + "Deseja continuar?", "Sim", "Não");
 
-                                    if (!bl3)
+                                    if (!continuar)
                                         return;
                                 }
                             }

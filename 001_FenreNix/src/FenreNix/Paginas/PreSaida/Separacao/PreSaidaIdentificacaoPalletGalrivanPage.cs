@@ -45,26 +45,26 @@ namespace FenreNix.Paginas.PreSaida.Separacao
             };
 
             // Looks up the pending order with the same SaidaCodigo in the server list. If none
-            // matches, saidaXId stays a new PreSaidaGalrivan and its default SaidaCodigo is passed to
+            // matches, preSaidaPendente stays a new PreSaidaGalrivan and its default SaidaCodigo is passed to
             // the print page.
             tbPrint.Clicked += async (sender, e) =>
             {
                 try
                 {
-                var preSaidaXIds = await PreSaidaSeparacaoWs.ListaPreSaidaPendenteSepacaoAsync(0, 0);
-                var saidaXId = new AppWms.Classes.Galrivan.PreSaidaGalrivan();
+                var preSaidasPendentes = await PreSaidaSeparacaoWs.ListaPreSaidaPendenteSepacaoAsync(0, 0);
+                var preSaidaPendente = new AppWms.Classes.Galrivan.PreSaidaGalrivan();
 
-                if (preSaidaXIds.Count > 0)
+                if (preSaidasPendentes.Count > 0)
                 {
-                    for (int i = 0; i < preSaidaXIds.Count; i++)
-                        if (preSaidaXIds[i].SaidaCodigo == preSaida.SaidaCodigo)
+                    for (int i = 0; i < preSaidasPendentes.Count; i++)
+                        if (preSaidasPendentes[i].SaidaCodigo == preSaida.SaidaCodigo)
                         {
-                            saidaXId = preSaidaXIds[i];
+                            preSaidaPendente = preSaidasPendentes[i];
                             break;
                         }
                 }
 
-                Navigation.PushModalAsync(new AppWms.Paginas.Etiqueta.ImprimirEtiquetaPalletSeparacaoPage(saidaXId.SaidaCodigo, ""));
+                Navigation.PushModalAsync(new AppWms.Paginas.Etiqueta.ImprimirEtiquetaPalletSeparacaoPage(preSaidaPendente.SaidaCodigo, ""));
                 }
                 catch (Exception ex)
                 {
