@@ -12,7 +12,7 @@ namespace FenreNix.Ws
         /// Returns true only on a 2xx status; any exception, including a failed read of the stream
         /// or a network error, is swallowed and reported as false with no message shown.
         /// </summary>
-        public static async Task<bool> SalvarImagemAssinaturaMotorista(int idRomaneio, System.IO.Stream imgAssinataruraStream, string documentoMotorista, string nomeMotorista)
+        public static async Task<bool> SalvarImagemAssinaturaMotorista(int idRomaneio, System.IO.Stream imgAssinaturaStream, string documentoMotorista, string nomeMotorista)
         {
             try
             {
@@ -26,7 +26,7 @@ namespace FenreNix.Ws
                 Byte[] imgByte = null;
                 using (var ms = new System.IO.MemoryStream())
                 {
-                    imgAssinataruraStream.CopyTo(ms);
+                    imgAssinaturaStream.CopyTo(ms);
                     imgByte = ms.ToArray();
                 
 

@@ -67,8 +67,8 @@ namespace AppWms.Paginas.PreEntrada
             };
             this.ToolbarItems.Add(toolBarItemIdentificadorPallet);
 
-            var toolBarCacluladora = new ToolbarItem { Text = "Calculadora", Order = ToolbarItemOrder.Secondary };
-            toolBarCacluladora.Clicked += (sender, e) => {
+            var toolBarCalculadora = new ToolbarItem { Text = "Calculadora", Order = ToolbarItemOrder.Secondary };
+            toolBarCalculadora.Clicked += (sender, e) => {
                 FenreNix.App.ResultadoCalculadora = 0;
                 // The check runs at once, before the calculator page returns, so the quantity here
                 // is only filled when the push has already completed; OnAppearing otherwise copies
@@ -78,7 +78,7 @@ namespace AppWms.Paginas.PreEntrada
                     _txtQuantidade.Text = FenreNix.App.ResultadoCalculadora.ToString();
                 }
             };
-            this.ToolbarItems.Add(toolBarCacluladora);
+            this.ToolbarItems.Add(toolBarCalculadora);
             
             var toolBarItemLista = new ToolbarItem { Text = "Conferidos", Order = ToolbarItemOrder.Primary };
             toolBarItemLista.Clicked += async (sender, e) => {
