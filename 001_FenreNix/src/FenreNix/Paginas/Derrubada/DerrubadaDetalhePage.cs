@@ -659,14 +659,15 @@ namespace FenreNix.Paginas.Derrubada
                 _txtValidade.Focus();
             }
 
-            // Validity read from the barcode is rewritten as dd/MM/yyyy here as well when only the
-            // lot still has to be typed.
-            if (!string.IsNullOrWhiteSpace(msg) && _controladoPorValidade && !_txtValidade.IsVisible)
+            // Validity read from the barcode is expected as yyyy.MM.dd and is rewritten as
+            // dd/MM/yyyy to match the row labels, also when only the lot still has to be typed. If
+            // parsing fails, dt keeps its default value and that value is what gets compared.
+            if (_controladoPorValidade && !string.IsNullOrWhiteSpace(_validade))
             {
-                DateTime dtCodigo;
+                DateTime dt = new DateTime();
                 DateTime.TryParseExact(_validade, "yyyy.MM.dd", CultureInfo.InvariantCulture,
-                               DateTimeStyles.None, out dtCodigo);
-                _validade = dtCodigo.ToString("dd/MM/yyyy");
+                               DateTimeStyles.None, out dt);
+                _validade = dt.ToString("dd/MM/yyyy");
             }
 
             if (!string.IsNullOrWhiteSpace(msg))
@@ -677,17 +678,6 @@ namespace FenreNix.Paginas.Derrubada
             }
             else
             {
-                // Validity read from the barcode is expected as yyyy.MM.dd and is rewritten as
-                // dd/MM/yyyy to match the row labels. If parsing fails, dt keeps its default value
-                // and that value is what gets compared.
-                if (_controladoPorValidade)
-                {
-                    DateTime dt = new DateTime();
-                    DateTime.TryParseExact(_validade, "yyyy.MM.dd", CultureInfo.InvariantCulture,
-                                   DateTimeStyles.None, out dt);
-                    _validade = dt.ToString("dd/MM/yyyy");
-                }
-
                 VerificarProdutoLista();
 
             }
