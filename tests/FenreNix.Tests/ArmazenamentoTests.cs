@@ -66,7 +66,12 @@ namespace FenreNix.Tests
             s.Digitar("[Código Ident. do Pallet]", "000204000001");
             s.Tocar("Button: OK");
             s.Tocar("Button: Todo Saldo do Pallet");
-            s.Digitar("Entry [", "102");
+            s.Digitar("Entry [", "104");
+            s.Tocar("Button: OK");
+            Assert.Contains("Este endereço pertence a outro cliente", s.Tela);
+            s.Rodar("answer Ok");
+            // 403 is of client 4, shared with this pre-entry's client 3.
+            s.Digitar("Entry [", "403");
             s.Tocar("Button: OK");
             Assert.Contains("Armazenamento realizado com sucesso", s.Tela);
         }

@@ -31,13 +31,17 @@ namespace FenreNix.Tests
             return s;
         }
 
-        static void Movimentar(Sessao s, string destino, string quantidade)
+        static void Movimentar(Sessao s, string destino, string quantidade, bool camera = false)
         {
             s.Tocar("Button: Movimentação");
             // The item's code, as its printed label gives it (the first item a fresh server makes).
             s.Digitar("[Etiqueta Pré-Carga]", "100001");
             Assert.Contains("ARRUELA LISA", s.Tela);
-            s.Digitar("[Endereço Destino]", destino);
+            // Back from the camera, the page focuses the emptied label field again.
+            if (camera)
+                s.Rodar("tap " + (s.Num("[Endereço Destino]") + 1), "scan " + destino);
+            else
+                s.Digitar("[Endereço Destino]", destino);
             s.Digitar("[Quantidade]", quantidade);
             s.Tocar("Button: Salvar");
         }
@@ -47,7 +51,7 @@ namespace FenreNix.Tests
         {
             using var s = Bipados();
             Assert.Contains("Qtd. Itens: 1", s.Tela);
-            Movimentar(s, "402", "5");
+            Movimentar(s, "402", "5", camera: true);
             s.Rodar("answer Sim");
             Assert.Contains("Movimentação realizada com sucesso!", s.Tela);
             s.Rodar("answer Ok");
@@ -60,6 +64,17 @@ namespace FenreNix.Tests
             Assert.Contains("[ImprimirEtiquetaPreCargaItemPage", s.Tela);
             s.Rodar("pick " + s.Num("Picker") + " 2", "item " + s.Num("ListView") + " 1");
             Assert.Contains("[SelecaoEnderecoPage]", s.Tela);
+        }
+
+        [Fact]
+        public void EnderecoDeOutroClienteSoServeSeCompartilhado()
+        {
+            using var s = Enderecos();
+            s.Digitar("[Escaneie um endereço]", "104");
+            Assert.Contains("O cliente atual não é inquilino de utilização do endereço", s.Tela);
+            s.Rodar("answer Ok");
+            s.Digitar("[Escaneie um endereço]", "403");
+            Assert.Contains("Entry [Escaneie um endereço]: G6>R1>F1>B3>N1", s.Tela);
         }
 
         [Fact]

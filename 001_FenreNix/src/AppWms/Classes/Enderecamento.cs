@@ -68,18 +68,16 @@ namespace AppWms.Classes
 
 		/// <summary>
 		/// A location with no owner (CodCliente 0 or below) or owned by the same client passes. A
-		/// location owned by another client is always refused. The sharing list only changes how
-		/// long the message is.
+		/// location owned by another client passes only when the client is in its sharing list.
 		/// </summary>
 		public bool PermitirUtilizacaoCliente(int idClienteUtilizacao, out string validacao)
 		{
 			validacao = string.Empty;
 			if (CodCliente > 0 && CodCliente != idClienteUtilizacao)
 			{
-				validacao = "Este endereço pertence a outro cliente.";
 				if (!ListaCodClienteCompartilhamento.Contains(idClienteUtilizacao))
 				{
-					validacao += Environment.NewLine + "O cliente atual não é inquilino de utilização do endereço";
+					validacao = "Este endereço pertence a outro cliente." + Environment.NewLine + "O cliente atual não é inquilino de utilização do endereço";
 				}
 			}
 

@@ -160,8 +160,9 @@ namespace AppWms.Paginas.PreEntrada
 					if (endereco.Codigo > 0)
 					{
 						// A CodCliente of zero means the location belongs to no client, so it is
-						// accepted for any client. Only a different client's location is rejected.
-						if (endereco.CodCliente > 0 && endereco.CodCliente != idCliente)
+						// accepted for any client. A different client's location is rejected unless
+						// this client is in its sharing list.
+						if (endereco.CodCliente > 0 && endereco.CodCliente != idCliente && !endereco.ListaCodClienteCompartilhamento.Contains(idCliente))
 						{
 							Util.ExibeMensagem("Restrição", "Este endereço pertence a outro cliente");
 							return;
@@ -188,6 +189,8 @@ namespace AppWms.Paginas.PreEntrada
 							return;
 						}
 
+						// The pallet's products, each checked for an open inventory at the location below.
+						_lista = new ObservableCollection<PreEntradaProdutoGalrivan>(await AppWms.Ws.PreEntradaWs.ListaPreEntradaProdutoArmazenamentoAsync(codPreEntrada, identificacaoPallet));
 						for (int i = 0; i < _lista.Count; i++)
 						{
 							Task taskAux = new Task(() =>
