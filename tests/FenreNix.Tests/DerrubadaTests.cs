@@ -21,7 +21,11 @@ namespace FenreNix.Tests
             using var s = Resumo("01001");
             Assert.Contains("DERRUBADA: 1001 - Mariana Ltda", s.Tela);
             Assert.Contains("2 SKU - 30 UNIDADES - 2 CAIXAS", s.Tela);
+            // A code typed a key at a time is looked up only when it is confirmed.
+            s.Digitar("[Endereço]", "12");
+            Assert.DoesNotContain("Endereço não localizado", s.Tela);
             s.Digitar("[Endereço]", "120");
+            s.Rodar("enter " + s.Num("[Endereço]"));
             Assert.Contains("[DerrubadaDetalhePage]", s.Tela);
             s.Digitar("[EAN]", "7890000000130");
             s.Tocar("CheckBox");
@@ -30,6 +34,7 @@ namespace FenreNix.Tests
             Assert.Contains("CONCLUIDO", s.Tela);
 
             s.Digitar("[Endereço]", "121");
+            s.Rodar("enter " + s.Num("[Endereço]"));
             s.Tocar("CheckBox: [ ]");
             Assert.Contains("Deseja finalizar a conferência dessa derrubada?", s.Tela);
             s.Rodar("answer Sim");

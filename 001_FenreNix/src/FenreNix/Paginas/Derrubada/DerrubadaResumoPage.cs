@@ -123,12 +123,13 @@ namespace FenreNix.Paginas.Derrubada
                                     }
                                     else
                                     {
-                                        // Setting the text runs the TextChanged handler, which
-                                        // splits it into five parts and opens the products for
-                                        // that address. Scanning and typing therefore share one
-                                        // path.
+                                        // Setting the text and raising Completed runs the
+                                        // handler below, which splits it into five parts and opens
+                                        // the products for that address. Scanning and typing
+                                        // therefore share one path.
                                         _txtEnderecamento.Text = "";
                                         _txtEnderecamento.Text = resultado.Galpao + "->" + resultado.Rua + "->" + resultado.Fileira + "->" + resultado.Bloco + "->" + resultado.Nivel;
+                                        _txtEnderecamento.SendCompleted();
 
                                     }
 
@@ -194,14 +195,14 @@ namespace FenreNix.Paginas.Derrubada
             // the local functions capture both and use them before their first await.
             _ = PopulaLista();
 
-            // Two kinds of input reach this handler. A raw barcode is resolved to an address and
-            // rewritten as "Galpao->Rua->Fileira->Bloco->Nivel". That rewrite raises TextChanged
+            // Two kinds of input reach this handler, once the entry is completed, so each keystroke
+            // while typing does not start a lookup. A raw barcode is resolved to an address and
+            // rewritten as "Galpao->Rua->Fileira->Bloco->Nivel". That rewrite raises Completed
             // again, and the second pass splits into five parts and loads the products. Typed text
             // that is neither five parts nor a number shows the invalid-barcode message.
-            _txtEnderecamento.TextChanged += async (object sender, TextChangedEventArgs e) =>
+            _txtEnderecamento.Completed += async (object sender, EventArgs e) =>
             {
-                // Clearing the field also raises this event, so empty or blank text is ignored
-                // here. Otherwise each clear below would start another lookup.
+                // Empty or blank text is ignored here.
                 if (_txtEnderecamento.Text.Trim() != "")
                 {
                     var enderecoScaneado = _txtEnderecamento.Text.Split(new string[] { "->" }, StringSplitOptions.None);
@@ -224,11 +225,11 @@ namespace FenreNix.Paginas.Derrubada
                             }
                             else
                             {
-                                // The field is emptied first so that the next assignment always
-                                // counts as a change and raises TextChanged, even when the text
-                                // would otherwise be the same.
+                                // The rewritten text is completed again, which runs the second
+                                // pass of this handler.
                                 _txtEnderecamento.Text = "";
                                 _txtEnderecamento.Text = resultado.Galpao + "->" + resultado.Rua + "->" + resultado.Fileira + "->" + resultado.Bloco + "->" + resultado.Nivel;
+                                _txtEnderecamento.SendCompleted();
 
                             }
 
