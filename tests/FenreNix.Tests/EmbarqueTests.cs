@@ -27,6 +27,9 @@ namespace FenreNix.Tests
         {
             using var s = Volumes();
             Assert.Contains("[EmbarqueVolumePage]", s.Tela);
+            Ler(s, "7891234567895");
+            Assert.Contains("Código de barras 7891234567895 inválido", s.Tela);
+            s.Rodar("answer Ok");
             Ler(s, "700031");
             Ler(s, "700032");
             Assert.DoesNotContain("Situação: Pendente", s.Tela);

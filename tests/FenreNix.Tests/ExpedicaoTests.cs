@@ -34,6 +34,10 @@ namespace FenreNix.Tests
             s.Tocar("Button: Adicionar");
             Assert.Contains("O volume pertence a outro cliente.", s.Tela);
             s.Rodar("answer Ok");
+            s.Digitar("Entry [", "7891234567895");
+            s.Tocar("Button: Adicionar");
+            Assert.Contains("Código de barras 7891234567895 inválido", s.Tela);
+            s.Rodar("answer Ok");
 
             s.Rodar("item " + s.Num("ListView") + " 3", "answer Sim");
             Assert.Contains("Volume removido com sucesso!", s.Tela);
@@ -46,9 +50,13 @@ namespace FenreNix.Tests
         }
 
         [Fact]
-        public void CodigoDeVolumeNaoNumericoEhRecusado()
+        public void CodigoDeVolumeNaoNumericoOuDeEanEhRecusado()
         {
             using var s = Adicionar("abc");
+            Assert.Contains("Informe o código de barras de volume válido", s.Tela);
+            s.Rodar("answer Ok");
+            s.Digitar("[Código Barras Volume]", "7891234567895");
+            s.Tocar("Button: Salvar");
             Assert.Contains("Informe o código de barras de volume válido", s.Tela);
         }
 

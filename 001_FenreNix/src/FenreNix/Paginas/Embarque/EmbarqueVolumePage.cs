@@ -350,9 +350,9 @@ namespace FenreNix.Paginas.Embarque
 				{
 					try
 					{
-						// Only positive integer text reaches int.Parse below. This check runs
-						// before the server call, so a rejected code never hits the server.
-						if (!Util.IsNumericInteiroPositivo(barcode))
+						// Only positive integer text within the int range gets past this check. It
+						// runs before the server call, so a rejected code never hits the server.
+						if (!Util.IsNumericInteiroPositivo(barcode) || !int.TryParse(barcode, out int codVolume))
 						{
 							Util.ExibeMensagem("Código de Barras", "Código de barras " + barcode + " inválido");
 							_txtEan.Text = "";
@@ -366,7 +366,7 @@ namespace FenreNix.Paginas.Embarque
 
 						// The server returns an empty string on success and a message on refusal.
 						// On refusal the field is cleared so the next scan starts fresh.
-						var retorno = await EmbarqueWs.InsereVolumeEmbarque(_embarqueGalrivan.IdEmbarque, _embarqueGalrivan.IdCliente, _embarqueGalrivan.IdExpedicao, int.Parse(barcode));
+						var retorno = await EmbarqueWs.InsereVolumeEmbarque(_embarqueGalrivan.IdEmbarque, _embarqueGalrivan.IdCliente, _embarqueGalrivan.IdExpedicao, codVolume);
 						if (!String.IsNullOrEmpty(retorno))
 						{
 							Util.ExibeMensagem("Código de Barras", retorno);

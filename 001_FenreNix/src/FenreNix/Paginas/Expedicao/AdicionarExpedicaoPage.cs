@@ -137,9 +137,9 @@ namespace FenreNix.Paginas.Expedicao
                     return;
                 }
 
-                // Checked before int.Parse below, so that parse only ever sees text that passed
-                // this test.
-                if (!Util.IsNumericInteiroPositivo(_txtEan.Text))
+                // Text that is not a number, or a number past the int range such as a 13-digit
+                // EAN, is refused here.
+                if (!Util.IsNumericInteiroPositivo(_txtEan.Text) || !int.TryParse(_txtEan.Text, out int codVolume))
                 {
                     Util.ExibeMensagem("Consistência", "Informe o código de barras de volume válido");
 
@@ -170,7 +170,7 @@ namespace FenreNix.Paginas.Expedicao
                     return;
                 }
 
-                var volumeExpedicao = await FenreNix.Ws.ExpedicaoWs.DetalheVolume(int.Parse(_txtEan.Text));
+                var volumeExpedicao = await FenreNix.Ws.ExpedicaoWs.DetalheVolume(codVolume);
 
                 // A missing parcel can come back as null or as an object whose id is 0; both are
                 // treated as not found.

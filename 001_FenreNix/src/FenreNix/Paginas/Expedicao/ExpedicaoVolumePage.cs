@@ -331,9 +331,9 @@ namespace FenreNix.Paginas.Expedicao
                 {
                     try
                     {
-                        // Non-numeric codes such as CODE_39 or QR contents are refused before
-                        // reaching the service.
-                        if (Util.IsNumericInteiroPositivo(codigoBarras) == false)
+                        // Non-numeric codes such as CODE_39 or QR contents, and numbers past the
+                        // int range such as a 13-digit EAN, are refused before reaching the service.
+                        if (Util.IsNumericInteiroPositivo(codigoBarras) == false || !int.TryParse(codigoBarras, out int codVolume))
                         {
                             Util.ExibeMensagem("Código de Barras", "Código de barras " + codigoBarras + " inválido");
 
@@ -343,9 +343,7 @@ namespace FenreNix.Paginas.Expedicao
                             return;
                         }
 
-                        // int.Parse throws for numbers above 2147483647, so a 13-digit EAN ends in
-                        // the catch below rather than being sent.
-                        var retorno = await ExpedicaoWs.InsereVolumeExpedicao(_expedicaoGalrivan.IdExpedicao, _expedicaoGalrivan.IdCliente, int.Parse(codigoBarras));
+                        var retorno = await ExpedicaoWs.InsereVolumeExpedicao(_expedicaoGalrivan.IdExpedicao, _expedicaoGalrivan.IdCliente, codVolume);
 
                         if (!String.IsNullOrEmpty(retorno))
                         {
