@@ -758,11 +758,12 @@ namespace FenreNix.Paginas.ModuloPreCarga
         {
             try
             {
-                // Any earlier item and its description are cleared first, so an empty or invalid
-                // read leaves nothing selected.
+                // An empty field is no new read (it is emptied after each read), so the item
+                // found before stays. Otherwise any earlier item and its description are cleared
+                // first, so an invalid read leaves nothing selected.
+                if (string.IsNullOrWhiteSpace(_txtItemAtual.Text)) return;
                 _itemAtual = null;
                 _txtDescricaoItem.Text = "";
-                if (string.IsNullOrWhiteSpace(_txtItemAtual.Text)) return;
 
                 // identifica se o conteúdo segue o padrão de etiqueta da Pré-Carga
                 QrCodePreCargaItem qrCodePreCargaItem = new QrCodePreCargaItem(_txtItemAtual.Text);
