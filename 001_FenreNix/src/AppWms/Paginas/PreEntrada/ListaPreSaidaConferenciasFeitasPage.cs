@@ -132,8 +132,8 @@ namespace AppWms.Paginas.PreEntrada
                     // tap handlers read back from the command parameter.
                     frame.SetBinding(Frame.BindingContextProperty, ".");
 
-                    // With both single and double tap recognizers on one frame, a double tap can
-                    // also fire the single-tap print.
+                    // With both single and double tap recognizers on one frame, Android fires the
+                    // single-tap print only once no second tap follows, so a double tap only deletes.
                     TapGestureRecognizer tapGesture = new TapGestureRecognizer
                     {
                         NumberOfTapsRequired = 1
