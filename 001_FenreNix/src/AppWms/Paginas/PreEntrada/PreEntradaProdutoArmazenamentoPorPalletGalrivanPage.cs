@@ -159,10 +159,9 @@ namespace AppWms.Paginas.PreEntrada
 					// A Codigo of zero or less means the lookup found no location.
 					if (endereco.Codigo > 0)
 					{
-						// A CodCliente of zero means the location belongs to no client, so it is
-						// accepted for any client. A different client's location is rejected unless
-						// this client is in its sharing list.
-						if (endereco.CodCliente > 0 && endereco.CodCliente != idCliente && !endereco.ListaCodClienteCompartilhamento.Contains(idCliente))
+						// A location of no client, of this client or shared with it is accepted;
+						// another client's location is rejected.
+						if (!endereco.PermitirUtilizacaoCliente(idCliente, out _))
 						{
 							Util.ExibeMensagem("Restrição", "Este endereço pertence a outro cliente");
 							return;
